@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Launcher.Desktop.Views;
+
+public partial class ServerIntelligencePanel : UserControl
+{
+    public ServerIntelligencePanel()
+    {
+        InitializeComponent();
+    }
+}
