@@ -170,7 +170,8 @@ public class App : Application
                 // Marking the game initialized keeps the picker's Closed handler from issuing a
                 // second Shutdown.
                 _gameInitialized = true;
-                desktop.Shutdown();
+                // Posted, because this can run before the lifetime has started its dispatcher loop.
+                global::Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown());
                 return true;
             }
 

@@ -18,11 +18,7 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
 using Launcher.Api;
 using Launcher.Core.Abstractions;
-using Launcher.Core.Game;
 using Launcher.Core.Models;
-using Launcher.Core.Workshop;
-using Launcher.Desktop.ViewModels.Panels;
-using Launcher.Desktop.Services;
 using Launcher.GameAdapters.DayZ;
 using Launcher.Infrastructure;
 

@@ -22,26 +22,6 @@ namespace Launcher.Desktop.ViewModels;
 public partial class ServersViewModel : ViewModelBase, IDisposable
 {
     /// <summary>
-    /// SelectedGameId maps these exact strings to game ids, so any rename here must also be made
-    /// there. ApplyLauncherConfig rewrites this list, and on isolated builds it reduces it to a
-    /// single entry.
-    /// </summary>
-    public ObservableCollection<string> GameOptions { get; } = new()
-    {
-        "DayZ",
-        "Arma 3",
-        "All games"
-    };
-
-    /// <summary>
-    /// Cleared at the start of each selection refresh. The version row is located by its label,
-    /// removed, and inserted again whenever a version result is applied.
-    /// </summary>
-    public ObservableCollection<PreflightCheckRowViewModel> PreflightChecks { get; } = new();
-    public ObservableCollection<WorkshopPlanRowViewModel> PlannedMods { get; } = new();
-    public ObservableCollection<string> ServerChanges { get; } = new();
-
-    /// <summary>
     /// Rewrites a saved id to its canonical form in both lists, and saves a store only when its
     /// list held the old id. Example: recent [a, b, c] migrating b to a becomes [a, a, c], and
     /// Distinct keeps the first occurrence to give [a, c], still capped at 20.
@@ -162,7 +142,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             if (SelectedView == "Recent")
             {
                 BeginFilterWork();
-                await ApplyCataloguePresentationAsync(computeTotalGameCounts: false);
+                await ApplyCataloguePresentationAsync(updateOptions: false);
             }
 
             Status = "Launching " + serverName;
@@ -215,7 +195,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         try
         {
             LauncherCommunityLinks.OpenUrl(
-                "https://discord.gg/example");
+                LauncherCommunityLinks.DiscordInviteUrl);
         }
         catch (Exception ex)
         {
@@ -242,7 +222,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         // Re-presenting the catalogue lets a favourites-filtered view drop or gain this row right
         // away.
         BeginFilterWork();
-        await ApplyCataloguePresentationAsync(computeTotalGameCounts: false);
+        await ApplyCataloguePresentationAsync(updateOptions: false);
         Status = isFavorite ? "Favorited “" + serverName + "”" : "Removed “" + serverName + "” from favorites";
     }
 
@@ -488,8 +468,8 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         // blocking one.
         var state = status.State switch
         {
-            DayZUpdateState.UpToDate => PreflightCheckState.Available,
-            DayZUpdateState.UpdateRequired => PreflightCheckState.Missing,
+            DayZUpdateState.UpToDate => PreflightCheckState.Passed,
+            DayZUpdateState.UpdateRequired => PreflightCheckState.Blocked,
             _ => PreflightCheckState.Warning
         };
         // Only UnableToDetermine gets the note that joining is still allowed; other warning states

@@ -10,24 +10,13 @@
  */
 using System.Runtime.InteropServices;
 using Avalonia;
-using Launcher.Core.Authentication;
 using Launcher.Core.Abstractions;
-using Launcher.Core.Diagnostics;
-using Launcher.Core.Mods;
 using Launcher.Core.Models;
-using Launcher.Core.Recipes;
-using Launcher.Desktop.Services;
 using Launcher.GameAdapters;
 using Launcher.GameAdapters.DayZ;
-using Launcher.Infrastructure.ApiClient;
-using Launcher.Infrastructure.FilterParsing;
-using Launcher.Infrastructure.Mods;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ApiClientFactory = Launcher.Desktop.Services.ApiClientFactory;
-using ServerCatalogue = Launcher.Core.Models.ServerCatalogueSnapshot;
-using ServerDetails = Launcher.Core.Models.ServerDetailsSnapshot;
 
 namespace Launcher.Desktop.ViewModels;
 
@@ -523,7 +512,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         var chartMaximum = Math.Max(1, sparkline.Count == 0 ? row.Server.MaxPlayers : sparkline.Max());
         var graphScaleMax = Math.Max(row.Server.MaxPlayers, chartMaximum);
         var busyHour = week.BusiestHourUtc is { } hour
-            ? DateTime.Today.AddHours(hour).ToLocalTime().ToString("HH:mm")
+            ? DateTime.UtcNow.Date.AddHours(hour).ToLocalTime().ToString("HH:mm")
             : null;
 
         ServerHistoryCurrentPlayersLabel = row.Players;
@@ -863,4 +852,14 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         var availability = window.AvailabilityPercent is { } availabilityValue ? $"{availabilityValue:0.#}% online" : "availability unknown";
         return $"{label} · {average} · {peak} · {availability}";
     }
+
+    /// <summary>
+    /// Compares the current player count with what the server usually has at this hour. Example:
+    /// 30 players against a typical 20.4 gives "30 now · usually ~20 at this hour"; without a
+    /// typical value it reads "30 now · typical population unknown".
+    /// </summary>
+    private static string BuildTypicalSummary(ServerIntelligenceCurrent current) =>
+        current.TypicalPlayersThisHour is { } typical
+            ? $"{current.Players} now · usually ~{Math.Round(typical):0} at this hour"
+            : $"{current.Players} now · typical population unknown";
 }

@@ -12,9 +12,13 @@ namespace Launcher.Desktop.ViewModels;
 
 public partial class ServersViewModel : ViewModelBase, IDisposable
 {
+    /// <summary>
+    /// Static initializers finish before any instance initializer runs, so GameOptions and
+    /// _selectedGame can read ProductProfile even though it is declared in another piece.
+    /// </summary>
     private static readonly LauncherProductProfile ProductProfile = LauncherProductProfile.Current;
 
-    partial void OnSearchChanged(string value) => RequestLocalFilter(immediate: true);
+    partial void OnSearchChanged(string value) => RequestLocalFilter(debounce: false);
 
     /// <summary>
     /// A null selection leaves HasSelection false and the label at "Favorite", because null

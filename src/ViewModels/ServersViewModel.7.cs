@@ -1,10 +1,10 @@
 /*
  * Handles three user actions on one selected server row: a deep link, a play command and a
- * refresh. ResolveDeepLinkAsync finds or builds a row from the visible list, the cached catalogue
+ * refresh. OpenDeepLinkAsync finds or builds a row from the visible list, the cached catalogue
  * or the API, then selects it and hands off to LaunchSelectedAsync. PlaySelectedAsync checks the
  * current preflight result before launching and may store a password that is cleared once the
  * launch finishes. It records a visit only when the launch ends with no error and with the
- * starting-game workshop status. RefreshSelectedServerAsync queries the server again and keeps the
+ * starting-game workshop status. RefreshSelectedAsync queries the server again and keeps the
  * catalogue, saved ids, cache, row and selection in step when the server id changes.
  */
 using System;
@@ -26,7 +26,7 @@ namespace Launcher.Desktop.ViewModels;
 
 public partial class ServersViewModel : ViewModelBase, IDisposable
 {
-    public async Task ResolveDeepLinkAsync(string uri)
+    public async Task OpenDeepLinkAsync(string uri)
     {
         if (!DeepLinkParser.TryParseServerId(uri, out var serverId))
         {
@@ -86,6 +86,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         await LaunchSelectedAsync();
     }
 
+    [RelayCommand]
     async Task PlaySelectedAsync()
     {
         var selected = SelectedServer;
@@ -101,7 +102,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         {
             // Shows the detail of the first failing check, with a generic message when no failing
             // check has detail.
-            Error = preflight.Checks.FirstOrDefault(check => check.State == PreflightCheckState.Fail)?.Detail ??
+            Error = preflight.Checks.FirstOrDefault(check => check.State == PreflightCheckState.Blocked)?.Detail ??
                     "Resolve the readiness issues before joining.";
             Status = "Server is not ready to join";
             return;
@@ -141,7 +142,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         // and "0" are dropped, then ids are de-duplicated and sorted ordinally. For example,
         // ["200","100","100","0"] becomes ["100","200"]. With no preflight the list is empty.
         var visitWorkshopIds = _currentPreflight?.WorkshopPlan.Items
-            .Where(item => item.State != WorkshopModPlanState.Invalid)
+            .Where(item => item.State != WorkshopModPlanState.Unsupported)
             .Select(item => item.WorkshopId)
             .Where(id => !string.IsNullOrWhiteSpace(id) && id != "0")
             .Distinct(StringComparer.Ordinal)
@@ -185,7 +186,8 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         }
     }
 
-    async Task RefreshSelectedServerAsync()
+    [RelayCommand(CanExecute = nameof(CanRefreshSelected))]
+    async Task RefreshSelectedAsync()
     {
         // Prevents overlapping refreshes. A second request while one is running is ignored.
         if (SelectedServer is null || IsRefreshingServer)
@@ -231,7 +233,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
                 if (!string.Equals(oldServerId, refreshed.Id, StringComparison.Ordinal))
                 {
                     BeginFilterWork();
-                    await ApplyCataloguePresentationAsync(forceFullRebuild: false);
+                    await ApplyCataloguePresentationAsync(updateOptions: false);
                     SelectedServer = Servers.FirstOrDefault(r => r.Id == refreshed.Id);
                 }
 
@@ -270,7 +272,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             if (!string.Equals(oldServerId, res.Server.Id, StringComparison.Ordinal))
             {
                 BeginFilterWork();
-                await ApplyCataloguePresentationAsync(forceFullRebuild: false);
+                await ApplyCataloguePresentationAsync(updateOptions: false);
                 SelectedServer = Servers.FirstOrDefault(r => r.Id == res.Server.Id);
             }
 

@@ -1,8 +1,8 @@
 /*
  * Refreshes saved favourite and recent servers that are missing from the catalogue, and defines
- * the small row and query types the server list uses. RefreshSavedServersAsync takes the saved ids
+ * the small row and query types the server list uses. RestoreMissingSavedServersAsync takes the saved ids
  * that are not in _catalogue. Steam-format ids are matched by query endpoint and migrated, or
- * filled from the caller's fallbacks. All other ids go to _valve.StatusAsync, at most four at a
+ * filled from the caller's fallbacks. All other ids go to _api.GetServerAsync, at most four at a
  * time, and each result is migrated if its id changed and then stored. The preflight and Workshop
  * row classes copy their model once and map its state to a glyph and status text.
  */
@@ -16,7 +16,7 @@ namespace Launcher.Desktop.ViewModels;
 /// <summary>Zakładka Servers – lista (wiele pozycji naraz), launch pojedynczego pozycji lub wszystkich.</summary>
 public partial class ServersViewModel : ViewModelBase, IDisposable
 {
-    private async Task RefreshSavedServersAsync(IReadOnlyDictionary<string, ServerSummary> fallbacks, CancellationToken ct = default)
+    private async Task RestoreMissingSavedServersAsync(IReadOnlyDictionary<string, ServerSummary> fallbacks, CancellationToken ct = default)
     {
         // Favourites come before recents, and duplicates are removed by exact ordinal match. An id
         // is kept only if no catalogue summary has it, so each id scans every summary.
@@ -66,7 +66,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             await gate.WaitAsync(ct);
             try
             {
-                return (Id: id, Rekord: await _valve.StatusAsync(id, ct));
+                return (Id: id, Rekord: await _api.GetServerAsync(id, ct));
             }
             finally
             {
@@ -105,9 +105,9 @@ internal readonly record struct CatalogueFilterQuery(
 /// <summary>Wynik filtracji: items + zbiór Featured ids (do markowania wierszy "★" bez Contains per element).</summary>
 internal sealed record FilteredServers(
     IReadOnlyList<ServerSummary> Items,
-    IReadOnlySet<string> FeaturedIds);
+    IReadOnlySet<string>? FeaturedIds);
 
-/// <summary>Fallbacki dla RefreshSavedServersAsync.</summary>
+/// <summary>Fallbacki dla RestoreMissingSavedServersAsync.</summary>
 internal static class SavedServerFallbacks
 {
     /// <summary>Puste dict – wspólna instancja dla call-site'ów, co nie chcą alokować per-refresh.</summary>
@@ -139,18 +139,18 @@ public sealed class PreflightCheckRowViewModel
     /// <summary>Glif UI przypisany stanowi.</summary>
     public string Glyph => State switch
     {
-        PreflightCheckState.Ready => "✓",
-        PreflightCheckState.RequiresAction => "↓",
-        PreflightCheckState.Blocking => "!",
+        PreflightCheckState.Passed => "✓",
+        PreflightCheckState.Warning => "↓",
+        PreflightCheckState.Blocked => "!",
         _ => "?"
     };
 
     /// <summary>Status tekstowy dostępności i akcji.</summary>
     public string Status => State switch
     {
-        PreflightCheckState.Ready => "Ready",
-        PreflightCheckState.RequiresAction => "Prepare",
-        PreflightCheckState.Blocking => "Blocked",
+        PreflightCheckState.Passed => "Ready",
+        PreflightCheckState.Warning => "Prepare",
+        PreflightCheckState.Blocked => "Blocked",
         _ => "Unknown"
     };
 }
@@ -188,7 +188,7 @@ public sealed class WorkshopPlanRowViewModel
     /// <summary>Status tekstowy.</summary>
     public string Status => State switch
     {
-        WorkshopModPlanState.Ready => "Ready",
+        WorkshopModPlanState.Installed => "Ready",
         WorkshopModPlanState.RequiresDownload => "Download",
         WorkshopModPlanState.RequiresUpdate => "Update",
         _ => "Unsupported"
@@ -197,7 +197,7 @@ public sealed class WorkshopPlanRowViewModel
     /// <summary>Glif UI.</summary>
     public string Glyph => State switch
     {
-        WorkshopModPlanState.Ready => "✓",
+        WorkshopModPlanState.Installed => "✓",
         WorkshopModPlanState.RequiresDownload => "+",
         WorkshopModPlanState.RequiresUpdate => "↻",
         _ => "!"

@@ -15,9 +15,7 @@ using CommunityToolkit.Mvvm.Input;
 using Launcher.Api;
 using Launcher.Core.Abstractions;
 using Launcher.Core.Models;
-using Launcher.Core.Serialization;
 using Launcher.Core.Security;
-using Launcher.Core.Simulation;
 using Launcher.GameAdapters.Arma3;
 using Launcher.GameAdapters.DayZ;
 using Launcher.Infrastructure;
@@ -219,7 +217,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     private bool _showSteamUpdateAction;
     /// <summary>
     /// An isolated game build offers only its own game, while other builds offer DayZ, Arma 3 and
-    /// All games.
+    /// All games. SelectedGameId maps these exact strings to game ids, so any rename here must also
+    /// be made there. ApplyLauncherConfig rewrites this list, and on isolated builds it reduces it to
+    /// a single entry.
     /// </summary>
     public ObservableCollection<string> GameOptions { get; } =
         new(ProductProfile.IsIsolatedGameBuild
@@ -237,13 +237,13 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
 
     private readonly ServerVisitSnapshotStore _visitSnapshots = new();
     private readonly DayZInstallDetector _joinInstallDetector = new();
-    private readonly Arma3InstallDetector _joinArma3InstallDetector = new();
+    private readonly IGameInstallDetector _joinArma3InstallDetector = new Arma3InstallDetector();
     /// <summary>
     /// Unlike the Arma 3 service given to the orchestrator, this instance is built with
     /// requireRealStarter set to true.
     /// </summary>
-    private readonly Arma3WorkshopContentService _arma3Workshop =
-        new(currentOwnerSwitch: null, requireRealStarter: true);
+    private readonly IWorkshopContentService _arma3Workshop =
+        new Arma3WorkshopContentService(currentOwnerSwitch: null, requireRealStarter: true);
     private readonly LaunchManifestVerifier _joinManifestVerifier = new();
     private CancellationTokenSource? _selectionExperienceCts;
     private string? _preflightServerId;
@@ -257,6 +257,10 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     [ObservableProperty] private string _modPlanSummary = "";
     [ObservableProperty] private string _modDownloadSizeLabel = "";
     [ObservableProperty] private string _modPlanOverflowLabel = "";
+    /// <summary>
+    /// Cleared at the start of each selection refresh. The version row is located by its label,
+    /// removed, and inserted again whenever a version result is applied.
+    /// </summary>
     public ObservableCollection<PreflightCheckRowViewModel> PreflightChecks { get; } = [];
     public ObservableCollection<WorkshopPlanRowViewModel> PlannedMods { get; } = [];
     [ObservableProperty] private bool _hasServerHistory;
@@ -347,12 +351,6 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     /// </summary>
     public string ActiveFilterLabel =>
         ActiveFilterCount == 1 ? "1 active filter" : $"{ActiveFilterCount} active filters";
-    /// <summary>
-    /// Static initializers finish before any instance initializer runs, so GameOptions and
-    /// _selectedGame can read ProductProfile even though it is declared after them.
-    /// </summary>
-    private static readonly LauncherProductProfile ProductProfile =
-        LauncherProductProfile.ForGame(ProductProfileResolver.ConfiguredGameId());
 
     /// <summary>
     /// Keeps the newest line at index 0 and at most 40 lines. A 41st insert pushes the oldest line

@@ -1,20 +1,12 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Launcher.Infrastructure;
 
 namespace Launcher.Desktop.Views;
 
-public class GamePickerWindow : Window
+public partial class GamePickerWindow : Window
 {
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    internal Button DayZButton;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    internal Button Arma3Button;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    internal TextBlock ErrorText;
-
     public event Action<string>? GameSelected;
 
     public GamePickerWindow()
@@ -30,7 +22,7 @@ public class GamePickerWindow : Window
     {
         try
         {
-            LauncherCommunityLinks.OpenUrl("https://discord.gg/exampleinvite");
+            LauncherCommunityLinks.OpenUrl(LauncherCommunityLinks.DiscordInviteUrl);
         }
         catch (Exception ex)
         {
@@ -57,20 +49,5 @@ public class GamePickerWindow : Window
     {
         DayZButton.IsEnabled = !busy;
         Arma3Button.IsEnabled = !busy;
-    }
-
-    [ExcludeFromCodeCoverage]
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) 
-        {
-            global::Avalonia.Markup.Xaml.XamlLoader.Load(this);
-        }
-        
-        var scope = this.FindNameScope();
-        DayZButton = scope?.Find<global::Avalonia.Controls.Button>("DayZButton");
-        Arma3Button = scope?.Find<global::Avalonia.Controls.Button>("Arma3Button");
-        ErrorText = scope?.Find<global::Avalonia.Controls.TextBlock>("ErrorText");
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Launcher.Desktop.ViewModels;
 
 namespace Launcher.Desktop.Views;
@@ -18,7 +19,7 @@ public partial class MainWindow : Window
 
     private void OnDrop(object? sender, DragEventArgs eventArgs)
     {
-        var files = eventArgs.Data.GetFiles();
+        var files = eventArgs.DataTransfer.TryGetFiles();
         if (files == null) return;
 
         // Only the first local .html file is imported; other files and further HTML files are

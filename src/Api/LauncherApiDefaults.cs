@@ -1,0 +1,19 @@
+namespace Launcher.Api;
+
+/// <summary>Where the launcher finds the platform's web API.</summary>
+public static class LauncherApiDefaults
+{
+    /// <summary>The platform's own host, used when LAUNCHER_API_URL is not set.</summary>
+    public const string DefaultBaseUrl = "https://api.taldano.app/";
+
+    /// <summary>
+    /// Returns LAUNCHER_API_URL when it is set and not blank, else <see cref="DefaultBaseUrl"/>. The result always
+    /// ends with '/', so relative routes resolve below it rather than replacing its last segment.
+    /// </summary>
+    public static string Resolve()
+    {
+        var url = Environment.GetEnvironmentVariable("LAUNCHER_API_URL");
+        url = string.IsNullOrWhiteSpace(url) ? DefaultBaseUrl : url.Trim();
+        return url.EndsWith('/') ? url : url + "/";
+    }
+}

@@ -1,0 +1,174 @@
+using System.Net;
+using Launcher.Core.Models;
+
+namespace Launcher.GameAdapters.DayZ;
+
+/// <summary>
+/// Finds and reads DayZ servers straight from Steam: the master server lists the servers' query
+/// endpoints, and each game server answers A2S_INFO and A2S_RULES. Servers found this way get the
+/// id "steam:&lt;host&gt;:&lt;query port&gt;" (the port is the query port, because the id is what
+/// the rules and info queries are sent to; the game port is in <see cref="ServerEndpoint.Port"/>).
+/// </summary>
+public static class DayZSteamServerBrowser
+{
+    private const string IdPrefix = "steam:";
+    private const string DefaultMaster = "hl2master.steampowered.com:27011";
+    private const string DayZFilter = @"\appid\221100";
+
+    /// <summary>Reads a "steam:&lt;host&gt;:&lt;query port&gt;" id; false for any other id.</summary>
+    public static bool TryParseSteamId(string id, out string address, out int port)
+    {
+        address = "";
+        port = 0;
+        if (!id.StartsWith(IdPrefix, StringComparison.Ordinal))
+            return false;
+        var separator = id.LastIndexOf(':');
+        if (separator <= IdPrefix.Length
+            || !int.TryParse(id.AsSpan(separator + 1), out port) || port is <= 0 or > 65535)
+        {
+            port = 0;
+            return false;
+        }
+        address = id[IdPrefix.Length..separator];
+        return true;
+    }
+
+    /// <summary>
+    /// The query endpoint of a server that is refreshed by direct query: only servers with a
+    /// "steam:" id. Servers listed by the platform API keep being refreshed through the API, even
+    /// when their endpoint carries a query port.
+    /// </summary>
+    public static bool TryResolveQueryTarget(ServerSummary server, out string host, out int port) =>
+        TryParseSteamId(server.Id, out host, out port);
+
+    /// <summary>
+    /// Lists DayZ servers from the master server named by LAUNCHER_STEAM_MASTER ("host:port"),
+    /// else Steam's own, page by page until the 0.0.0.0:0 terminator, then asks each server for
+    /// A2S_INFO, 16 at a time. Servers that do not answer are left out. Progress reports the
+    /// servers asked so far out of those listed.
+    /// </summary>
+    public static async Task<CompactServerCatalogue> QueryAsync(IProgress<(int Loaded, int? Total)> progress, CancellationToken ct)
+    {
+        var setting = Environment.GetEnvironmentVariable("LAUNCHER_STEAM_MASTER");
+        var masterAddress = string.IsNullOrWhiteSpace(setting) ? DefaultMaster : setting.Trim();
+        var separator = masterAddress.LastIndexOf(':');
+        if (separator <= 0 || !int.TryParse(masterAddress.AsSpan(separator + 1), out var masterPort))
+            throw new InvalidOperationException($"LAUNCHER_STEAM_MASTER must be host:port, not \"{masterAddress}\".");
+        var master = await A2sClient.ResolveAsync(masterAddress[..separator], masterPort, ct);
+
+        var endpoints = new List<IPEndPoint>();
+        var seed = "0.0.0.0:0";
+        while (true)
+        {
+            var page = await A2sClient.QueryMasterPageAsync(master, seed, DayZFilter, ct);
+            var done = page.Count == 0 || page[^1].Port == 0 && page[^1].Address.Equals(IPAddress.Any);
+            endpoints.AddRange(done && page.Count > 0 ? page.Take(page.Count - 1) : page);
+            var next = page.Count > 0 ? page[^1].ToString() : seed;
+            if (done || next == seed)
+                break;
+            seed = next;
+        }
+        progress.Report((0, endpoints.Count));
+
+        var asked = 0;
+        using var gate = new SemaphoreSlim(16);
+        var summaries = await Task.WhenAll(endpoints.Distinct().Select(async endpoint =>
+        {
+            await gate.WaitAsync(ct);
+            try
+            {
+                var info = await A2sClient.QueryInfoAsync(endpoint, ct);
+                return ToSummary(endpoint.Address.ToString(), endpoint.Port, info);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                return null;
+            }
+            finally
+            {
+                gate.Release();
+                progress.Report((Interlocked.Increment(ref asked), endpoints.Count));
+            }
+        }));
+
+        var catalogue = new CompactServerCatalogue(summaries.Length);
+        foreach (var summary in summaries)
+        {
+            if (summary is not null)
+                catalogue.AddOrUpdate(summary);
+        }
+        return catalogue;
+    }
+
+    /// <summary>
+    /// Reads the server's Workshop mods from its A2S_RULES. Real DayZ servers pack the list into
+    /// binary rule values; this reads the plain form served by the stub in stubs/GameServers:
+    /// "modCount" = N and "mod0" … "mod{N-1}" = "&lt;workshop id&gt;:&lt;name&gt;", in load
+    /// order. No "modCount" rule means a vanilla server. Throws when the server does not answer.
+    /// </summary>
+    public static async Task<IReadOnlyList<ModReference>> ReadModsAsync(string host, int port, CancellationToken ct)
+    {
+        var rules = await A2sClient.QueryRulesAsync(await A2sClient.ResolveAsync(host, port, ct), ct);
+        if (!rules.TryGetValue("modCount", out var countText) || !int.TryParse(countText, out var count))
+            return [];
+        var mods = new List<ModReference>(count);
+        for (var i = 0; i < count; i++)
+        {
+            if (!rules.TryGetValue("mod" + i, out var entry))
+                continue;
+            var colon = entry.IndexOf(':');
+            var workshopId = colon < 0 ? entry : entry[..colon];
+            if (workshopId.Length > 0 && workshopId.All(char.IsAsciiDigit))
+                mods.Add(new ModReference(workshopId, colon < 0 ? workshopId : entry[(colon + 1)..], i));
+        }
+        return mods;
+    }
+
+    /// <summary>
+    /// Asks the server for A2S_INFO again and reads its mod count from A2S_RULES (a rules read
+    /// that fails keeps the previous count). The id is built again from the query endpoint.
+    /// </summary>
+    public static async Task<ServerSummary> RefreshAsync(ServerSummary server, CancellationToken ct)
+    {
+        if (!TryResolveQueryTarget(server, out var host, out var port))
+            throw new InvalidOperationException("This server cannot be queried directly.");
+        var info = await A2sClient.QueryInfoAsync(await A2sClient.ResolveAsync(host, port, ct), ct);
+        var refreshed = ToSummary(host, port, info);
+        int modCount;
+        try { modCount = (await ReadModsAsync(host, port, ct)).Count; }
+        catch (Exception ex) when (ex is not OperationCanceledException) { modCount = server.ModCount; }
+        return refreshed with { ModCount = modCount, Modded = refreshed.Modded || modCount > 0 };
+    }
+
+    /// <summary>
+    /// Drops entries that cannot be real servers: a blank name, a negative player count, or
+    /// more players than slots (servers that inflate their count to climb the list). Removes them
+    /// from <paramref name="catalogue"/> itself and returns it.
+    /// </summary>
+    public static CompactServerCatalogue FilterFakeServers(CompactServerCatalogue catalogue)
+    {
+        var fakeIds = catalogue.Summaries
+            .Where(s => string.IsNullOrWhiteSpace(s.Name) || s.Players < 0 || s.Players > s.MaxPlayers)
+            .Select(s => s.Id)
+            .ToList();
+        foreach (var id in fakeIds)
+            catalogue.Remove(id);
+        return catalogue;
+    }
+
+    /// <summary>
+    /// Builds a summary from A2S_INFO. The keywords DayZ servers publish decide the flags:
+    /// "battleye" → BattlEye, "no3rd" → first person only, "privHive" → community (else official),
+    /// "mod" → modded. Region is unknown (""); the mod count comes from the rules, read later.
+    /// </summary>
+    private static ServerSummary ToSummary(string host, int queryPort, A2sInfo info)
+    {
+        bool Has(string keyword) => info.Keywords.Contains(keyword, StringComparer.OrdinalIgnoreCase);
+        return new ServerSummary(
+            $"{IdPrefix}{host}:{queryPort}", "dayz", info.Name, info.Map, "",
+            info.Players, info.MaxPlayers,
+            new ServerEndpoint(host, info.GamePort ?? queryPort, queryPort),
+            ModCount: 0, Modded: Has("mod"), Official: !Has("privHive"), Verified: false,
+            Passworded: info.Passworded, Secure: info.Secure, BattlEye: Has("battleye"), FirstPerson: Has("no3rd"));
+    }
+}

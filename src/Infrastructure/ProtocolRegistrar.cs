@@ -1,0 +1,79 @@
+using Microsoft.Win32;
+
+namespace Launcher.Infrastructure;
+
+/// <summary>
+/// Registers this executable as the handler of a deep-link scheme for the current user. Best
+/// effort: failures are ignored, since the launcher works without deep links.
+/// </summary>
+public static class ProtocolRegistrar
+{
+    /// <summary>
+    /// Windows: HKCU\Software\Classes\&lt;scheme&gt; with "URL Protocol" and a shell\open\command that
+    /// passes the link as "%1". macOS: nothing (the app bundle declares its schemes). Elsewhere: an
+    /// "&lt;scheme&gt;-handler.desktop" entry in the user's applications folder, rewritten only when
+    /// its content differs.
+    /// </summary>
+    public static void EnsureRegistered(string scheme, string description)
+    {
+        var executable = Environment.ProcessPath;
+        if (executable is null)
+        {
+            return;
+        }
+
+        try
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                using var key = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{scheme}");
+                key.SetValue("", description);
+                key.SetValue("URL Protocol", "");
+                using var command = key.CreateSubKey(@"shell\open\command");
+                command.SetValue("", $"\"{executable}\" \"%1\"");
+            }
+            else if (!OperatingSystem.IsMacOS())
+            {
+                WriteDesktopEntry(scheme, description, executable);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+        }
+    }
+
+    private static void WriteDesktopEntry(string scheme, string description, string executable)
+    {
+        // LocalApplicationData is $XDG_DATA_HOME, or ~/.local/share when it is unset.
+        var folder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "applications");
+        var path = Path.Combine(folder, scheme + "-handler.desktop");
+        var content = string.Join('\n',
+            "[Desktop Entry]",
+            "Type=Application",
+            "Name=TALDANO Launcher",
+            "Comment=" + description,
+            $"Exec={QuoteExecArgument(executable)} %u",
+            $"MimeType=x-scheme-handler/{scheme};",
+            "NoDisplay=true",
+            "Terminal=false",
+            "");
+        if (File.Exists(path) && File.ReadAllText(path) == content)
+        {
+            return;
+        }
+
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(path, content);
+    }
+
+    // Desktop Entry quoting: '"', '`', '$' and '\' are backslash-escaped inside the quotes, and the
+    // key's string escaping then doubles every backslash.
+    private static string QuoteExecArgument(string value) =>
+        "\"" + value
+            .Replace("\\", "\\\\\\\\")
+            .Replace("\"", "\\\\\"")
+            .Replace("`", "\\\\`")
+            .Replace("$", "\\\\$") + "\"";
+}

@@ -1,0 +1,3 @@
+name = "CBA_A3";
+picture = "";
+author = "Stand-in";

@@ -1,0 +1,3 @@
+name = "ace";
+picture = "";
+author = "Stand-in";

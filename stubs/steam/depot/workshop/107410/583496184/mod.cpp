@@ -1,0 +1,3 @@
+name = "CUP Terrains - Core";
+picture = "";
+author = "Stand-in";

@@ -1,0 +1,3 @@
+name = "RHSUSAF";
+picture = "";
+author = "Stand-in";

@@ -1,0 +1,3 @@
+name = "CF";
+picture = "";
+author = "Stand-in";

@@ -1,0 +1,3 @@
+name = "Community-Online-Tools";
+picture = "";
+author = "Stand-in";

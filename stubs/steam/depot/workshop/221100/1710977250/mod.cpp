@@ -1,0 +1,3 @@
+name = "BaseBuildingPlus";
+picture = "";
+author = "Stand-in";

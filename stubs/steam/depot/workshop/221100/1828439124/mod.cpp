@@ -1,0 +1,3 @@
+name = "VPPAdminTools";
+picture = "";
+author = "Stand-in";

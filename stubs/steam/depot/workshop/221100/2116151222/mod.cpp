@@ -1,0 +1,3 @@
+name = "DayZ-Expansion-Bundle";
+picture = "";
+author = "Stand-in";

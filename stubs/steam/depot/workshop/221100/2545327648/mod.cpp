@@ -1,0 +1,3 @@
+name = "Dabs Framework";
+picture = "";
+author = "Stand-in";

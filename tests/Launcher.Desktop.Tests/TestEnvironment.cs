@@ -1,0 +1,52 @@
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Launcher.Desktop.Tests.TestEnvironment))]
+// The tests share one data folder and process-wide settings (environment, the selected game).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Launcher.Desktop.Tests;
+
+/// <summary>
+/// Points every persisted file of the launcher at a fresh temporary folder (through
+/// XDG_DATA_HOME, which LocalApplicationData follows on Linux) before any test touches it, and
+/// builds the headless Avalonia application for tests that need the UI thread.
+/// </summary>
+public static class TestEnvironment
+{
+    static TestEnvironment()
+    {
+        Root = Directory.CreateTempSubdirectory("launcher-tests-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("LAUNCHER_API_URL", "http://127.0.0.1:9/");
+        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_MASTER", "127.0.0.1:9");
+    }
+
+    public static string Root { get; }
+
+    /// <summary>Runs the static constructor; call it first in every test class.</summary>
+    public static void Init()
+    {
+    }
+
+    /// <summary>The folder of the repository, found by walking up to README.md.</summary>
+    public static string RepoRoot
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "README.md")))
+            {
+                dir = dir.Parent;
+            }
+
+            return dir?.FullName ?? throw new InvalidOperationException("Repository root not found.");
+        }
+    }
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Init();
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}

@@ -1,0 +1,116 @@
+using Avalonia.Headless.XUnit;
+using Launcher.Core.Models;
+using Launcher.Desktop.ViewModels;
+using Launcher.Infrastructure;
+using Xunit;
+
+namespace Launcher.Desktop.Tests;
+
+/// <summary>The Mods page against a copy of the Steam stand-in: scan, a server's missing mods, the unused rule, removal.</summary>
+[Collection("SteamPath")]
+public class WorkshopTests
+{
+    public WorkshopTests() => TestEnvironment.Init();
+
+    [AvaloniaFact]
+    public async Task ScanListsTheInstalledModsWithSizesAndLastUse()
+    {
+        var content = UseSteamCopy();
+        using var servers = new ServersViewModel(initialize: false);
+        using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
+        var firstId = Path.GetFileName(Directory.GetDirectories(content).Order().First());
+        await new WorkshopUsageStore().RecordUseAsync([new ModReference(firstId, "Used mod")], "Test server", TestContext.Current.CancellationToken);
+
+        await page.ScanCommand.ExecuteAsync(null);
+
+        Assert.Null(page.ErrorText);
+        Assert.Equal(Directory.GetDirectories(content).Length, page.InstalledModCount);
+        var totalBytes = Directory.EnumerateFiles(content, "*", SearchOption.AllDirectories).Sum(file => new FileInfo(file).Length);
+        Assert.Equal(ServersViewModel.FormatBytes(totalBytes), page.InstalledSizeText);
+        Assert.Equal("Last used just now by Test server", page.InstalledMods.Single(row => row.WorkshopId == firstId).LastUsedText);
+        Assert.True(page.HasCleanupPlan);
+    }
+
+    [AvaloniaFact]
+    public async Task SelectedServerModsShowTheMissingOnes()
+    {
+        UseSteamCopy();
+        using var servers = new ServersViewModel(initialize: false);
+        using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
+        await page.ShowSelectedServerModsCommand.ExecuteAsync(null);
+        Assert.Equal("Select a server on Find servers first.", page.ErrorText);
+
+        servers.SetShowcaseCatalogue(
+            [new ServerSummary("srv-1", "dayz", "Test server", "chernarusplus", "EU", 10, 60,
+                new ServerEndpoint("127.0.0.1", 2302, 27016), 2, true, false, false, false, true, true, false)],
+            "srv-1");
+        await page.ScanCommand.ExecuteAsync(null);
+        List<ModReference> mods = [.. page.InstalledMods.Select((row, i) => new ModReference(row.WorkshopId, row.Name, i))];
+        mods.Add(new ModReference("999999001", "Not on this PC", mods.Count));
+
+        await page.ShowServerModsAsync(servers.SelectedServer!, mods, TestContext.Current.CancellationToken);
+
+        Assert.Equal(mods.Count, page.ServerMods.Count);
+        Assert.Equal("Download", page.ServerMods[^1].StatusText);
+        Assert.All(page.ServerMods.SkipLast(1), row => Assert.Contains(row.StatusText, new[] { "Installed", "Update" }));
+        Assert.Equal(page.ServerMods.Count(row => row.StatusText is "Download" or "Update"), page.MissingModCount);
+        Assert.StartsWith("Test server", page.SelectedServerSummary);
+    }
+
+    [AvaloniaFact]
+    public void SelectUnusedTicksModsNoJoinUsedFor30Days()
+    {
+        using var servers = new ServersViewModel(initialize: false);
+        using var page = new WorkshopViewModel(servers);
+        var now = DateTimeOffset.UtcNow;
+        InstalledWorkshopModRowViewModel Row(string id, int? daysAgo) => new(
+            new InstalledWorkshopMod(id, "Mod " + id, "/mods/" + id, 1024, null),
+            daysAgo is { } days ? new WorkshopUsageEntry(now.AddDays(-days), "Test server") : null,
+            now);
+        page.InstalledMods.ReplaceAll([Row("1", 40), Row("2", 29), Row("3", null)]);
+        page.InstalledMods[1].IsSelected = true;
+
+        page.SelectUnusedCommand.Execute(null);
+
+        Assert.Equal([true, false, true], page.InstalledMods.Select(row => row.IsSelected));
+        Assert.True(WorkshopViewModel.IsUnused(now.AddDays(-30), now));
+    }
+
+    [AvaloniaFact]
+    public async Task ConfirmRemoveDeletesThePreparedModsFromTheSteamFolder()
+    {
+        UseSteamCopy();
+        using var servers = new ServersViewModel(initialize: false);
+        using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
+        await page.ScanCommand.ExecuteAsync(null);
+        var before = page.InstalledModCount;
+        var removed = page.InstalledMods[0];
+        removed.IsSelected = true;
+
+        page.PrepareCleanupCommand.Execute(null);
+        Assert.True(page.CanConfirmRemove);
+        Assert.Contains(removed.Name, page.CleanupSummary);
+        await page.ConfirmRemoveCommand.ExecuteAsync(null);
+
+        Assert.Null(page.ErrorText);
+        Assert.False(Directory.Exists(removed.Hint));
+        Assert.Equal(before - 1, page.InstalledModCount);
+        Assert.DoesNotContain(page.InstalledMods, row => row.WorkshopId == removed.WorkshopId);
+    }
+
+    /// <summary>Copies stubs/steam to a fresh folder, points LAUNCHER_STEAM_PATH at it and returns its DayZ Workshop content folder.</summary>
+    private static string UseSteamCopy()
+    {
+        var source = Path.Combine(TestEnvironment.RepoRoot, "stubs", "steam");
+        var target = Path.Combine(TestEnvironment.Root, "steam-" + Guid.NewGuid().ToString("N"));
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(target, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+
+        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", target);
+        return Path.Combine(target, "steamapps", "workshop", "content", "221100");
+    }
+}
