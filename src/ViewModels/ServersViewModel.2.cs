@@ -711,9 +711,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             if (_catalogue.Count > 0)
             {
                 Error = "";
-                Status = VisibleStatusLabel("offline");
                 BeginFilterWork();
                 await ApplyCataloguePresentationAsync(false);
+                Status = VisibleStatusLabel("offline");
             }
             else
             {

@@ -1,5 +1,7 @@
 using System.ComponentModel;
 using Avalonia.Controls;
+using Avalonia.Data.Converters;
+using Launcher.Core.Models;
 using Launcher.Desktop.ViewModels;
 
 namespace Launcher.Desktop.Views;
@@ -11,6 +13,15 @@ namespace Launcher.Desktop.Views;
 /// </summary>
 public partial class ServersView : UserControl
 {
+    /// <summary>
+    /// Turns the view model's comma-separated sparkline ("3,5,8") into chart points, one per bucket
+    /// in order, so ServerPopulationChart draws it.
+    /// </summary>
+    public static readonly FuncValueConverter<string?, IReadOnlyList<ServerHistoryPoint>> SparklinePoints =
+        new(text => (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+            .Select((value, index) => new ServerHistoryPoint(DateTimeOffset.UnixEpoch.AddHours(index), int.Parse(value)))
+            .ToList());
+
     private ServersViewModel? _viewModel;
 
     public ServersView()

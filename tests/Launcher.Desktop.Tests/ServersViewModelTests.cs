@@ -1,0 +1,317 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia.Headless.XUnit;
+using Launcher.Core.Models;
+using Launcher.Desktop.ViewModels;
+using Launcher.Infrastructure;
+using Xunit;
+
+namespace Launcher.Desktop.Tests;
+
+/// <summary>
+/// The Servers page's view model: filters over a fixed catalogue (SetShowcaseCatalogue), and selection, preflight,
+/// history and the Steam fallback against the PlatformApi stand-in and a copy of stubs/steam.
+/// </summary>
+[Collection("SteamPath")]
+public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests.StandIn>, IDisposable
+{
+    private static readonly string[] Variables = ["LAUNCHER_API_URL", "LAUNCHER_STEAM_PATH", "LAUNCHER_STEAM_MASTER"];
+    private readonly string?[] _previous = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
+    private readonly string _steam = Path.Combine(TestEnvironment.Root, "steam-" + Guid.NewGuid().ToString("N"));
+    private readonly LauncherSettingsStore _settings;
+    private readonly LauncherSettings _savedSettings;
+
+    public ServersViewModelTests(PlatformApiClientTests.StandIn api)
+    {
+        TestEnvironment.Init();
+        var source = Path.Combine(TestEnvironment.RepoRoot, "stubs", "steam");
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(_steam, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+
+        Environment.SetEnvironmentVariable("LAUNCHER_API_URL", api.BaseUrl);
+        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", _steam);
+        _settings = new LauncherSettingsStore();
+        _savedSettings = _settings.Current;
+        _settings.Save(_savedSettings with { PlayerName = "Survivor" });
+    }
+
+    public void Dispose()
+    {
+        _settings.Save(_savedSettings);
+        for (var i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], _previous[i]);
+        Directory.Delete(_steam, recursive: true);
+    }
+
+    private ServersViewModel New(LauncherAccessPolicy? policy = null) =>
+        new(_settings, null, policy ?? LauncherAccessPolicy.Full, initialize: false);
+
+    private static string[] Ids(ServersViewModel vm) => vm.Servers.Select(r => r.Id).ToArray();
+
+    /// <summary>Waits (letting the dispatcher run) until the condition holds; fails after five seconds.</summary>
+    private static async Task Until(Func<bool> condition, Func<string> describe)
+    {
+        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
+        Assert.True(condition(), describe());
+    }
+
+    private static Task UntilRows(ServersViewModel vm, params string[] ids) =>
+        Until(() => Ids(vm).SequenceEqual(ids), () => $"rows [{string.Join(",", Ids(vm))}], expected [{string.Join(",", ids)}]");
+
+    private static ServerSummary S(string id, string name, string map, string region, int players, int mods = 0,
+        string game = "dayz", bool official = false, bool verified = false, bool passworded = false, bool secure = false,
+        bool battlEye = false, bool firstPerson = false) =>
+        new(id, game, name, map, region, players, 60, null, mods, mods > 0, official, verified, passworded, secure, battlEye, firstPerson);
+
+    private static readonly ServerSummary[] Catalogue =
+    [
+        S("a", "Alpha", "sakhal", "NA", 30, mods: 3, secure: true, battlEye: true),
+        S("b", "Bravo", "livonia", "ASIA", 0, official: true, secure: true, firstPerson: true),
+        S("c", "Charlie", "chernarusplus", "EU", 60, mods: 1, verified: true, passworded: true),
+        S("d", "Delta", "Altis", "EU", 5, game: "arma3"),
+    ];
+
+    [AvaloniaFact]
+    public async Task EachFilterSortAndSearch_NarrowsOrOrdersTheRows_AndCountsAsOneActiveFilter()
+    {
+        using var vm = New();
+        vm.SetShowcaseCatalogue(Catalogue);
+        Assert.Equal(["a", "b"], Ids(vm)); // passworded servers are hidden by default
+        Assert.Equal("1 active filter", vm.ActiveFilterLabel);
+
+        (Action<ServersViewModel> Set, string[] Rows)[] cases =
+        [
+            (v => v.SelectedRegion = "ASIA", ["b"]),
+            (v => v.SelectedMap = "sakhal", ["a"]),
+            (v => v.SelectedServerType = "Vanilla", ["b"]),
+            (v => v.SelectedServerType = "Modded", ["c", "a"]),
+            (v => v.SelectedListing = "Official", ["b"]),
+            (v => v.SelectedListing = "Community", ["c", "a"]),
+            (v => v.HasPlayersOnly = true, ["c", "a"]),
+            (v => v.HasAvailableSlotsOnly = true, ["a", "b"]),
+            (v => v.VerifiedOnly = true, ["c"]),
+            (v => v.HidePassworded = true, ["a", "b"]),
+            (v => v.SecureOnly = true, ["a", "b"]),
+            (v => v.BattlEyeOnly = true, ["a"]),
+            (v => v.FirstPersonOnly = true, ["b"]),
+            (v => v.SelectedGame = "Arma 3", ["d"]),
+            (v => v.SelectedGame = "All games", ["c", "a", "d", "b"]),
+            (v => v.Search = "char", ["c"]),
+            (v => v.SelectedSort = "Name", ["a", "b", "c"]),
+            (v => v.SelectedSort = "Map", ["c", "b", "a"]),
+            (v => v.SelectedSort = "Region", ["b", "c", "a"]),
+            (v => v.SelectedSort = "Mods", ["a", "c", "b"]),
+        ];
+        foreach (var (set, rows) in cases)
+        {
+            vm.ClearFiltersCommand.Execute(null);
+            await UntilRows(vm, "c", "a", "b"); // cleared: DayZ only, by players
+            Assert.Equal("0 active filters", vm.ActiveFilterLabel);
+            set(vm);
+            await UntilRows(vm, rows);
+            Assert.Equal(1, vm.ActiveFilterCount);
+        }
+
+        vm.SelectedRegion = "EU";
+        await UntilRows(vm, "c");
+        Assert.Equal("2 active filters", vm.ActiveFilterLabel);
+        vm.ClearFiltersCommand.Execute(null);
+        await UntilRows(vm, "c", "a", "b");
+        Assert.False(vm.HasActiveFilters);
+    }
+
+    [AvaloniaFact]
+    public async Task FavoritesView_ListsToggledFavorites_AndSaysSoWhenEmpty()
+    {
+        using var vm = New();
+        vm.SetShowcaseCatalogue(Catalogue);
+        vm.ClearFiltersCommand.Execute(null); // with passworded servers hidden, an empty view reads "No matching servers"
+        await UntilRows(vm, "c", "a", "b");
+        vm.SelectedServer = vm.Servers.Single(r => r.Id == "b");
+
+        await vm.ToggleFavoriteCommand.ExecuteAsync(null);
+        vm.SetViewCommand.Execute("Favorites");
+
+        await UntilRows(vm, "b");
+        Assert.True(vm.Servers[0].IsFavorite);
+        Assert.Equal("Unfavorite", vm.FavoriteButtonLabel);
+        await vm.ToggleFavoriteCommand.ExecuteAsync(null);
+        await UntilRows(vm);
+        Assert.Equal("No favorites yet", vm.EmptyTitle);
+    }
+
+    [AvaloniaFact]
+    public void Rows_AreCappedAt8000()
+    {
+        using var vm = New();
+        vm.SetShowcaseCatalogue(Enumerable.Range(0, 8001).Select(i => S("s" + i, "Server " + i, "chernarusplus", "EU", i % 60)).ToList());
+
+        Assert.Equal(8000, vm.Servers.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Refresh_PromotesFeaturedCommunitiesUnfiltered_AndRecentViewKeepsJoinOrder()
+    {
+        var recents = new RecentServersStore();
+        var saved = await recents.LoadAsync();
+        try
+        {
+            using var vm = New();
+            await vm.RefreshCommand.ExecuteAsync(null);
+
+            // The stand-in's config features "Rearmed*" for DayZ; those rows lead, by players.
+            Assert.Equal(["dz-eu-001", "dz-asia-017", "dz-eu-002", "dz-na-003"], vm.Servers.TakeWhile(r => r.IsFeatured).Select(r => r.Id));
+            Assert.DoesNotContain(vm.Servers.Skip(4), r => r.IsFeatured);
+            vm.VerifiedOnly = true;
+            await Until(() => vm.Servers.Count > 0 && vm.Servers.All(r => !r.IsFeatured), () => "still featured");
+            vm.VerifiedOnly = false;
+
+            string[] order = ["dz-sa-015", "dz-eu-002", "dz-eu-001"];
+            await recents.SaveAsync(order);
+            vm.SelectedView = "Recent";
+            vm.SelectedSort = "Name";
+            await vm.RefreshCommand.ExecuteAsync(null);
+
+            await UntilRows(vm, order);
+            Assert.False(vm.IsSortEnabled);
+            Assert.Equal(2, vm.ActiveFilterCount); // the view and hidden passworded servers; the sort does not count
+        }
+        finally
+        {
+            await recents.SaveAsync(saved);
+        }
+    }
+
+    /// <summary>A view model refreshed from the stand-in with the row selected and its readiness checked.</summary>
+    private async Task<ServersViewModel> SelectAsync(string serverId, LauncherAccessPolicy? policy = null)
+    {
+        var vm = New(policy);
+        await vm.RefreshCommand.ExecuteAsync(null);
+        vm.SelectedServer = vm.Servers.Single(r => r.Id == serverId);
+        await vm.RefreshSelectionExperienceAsync();
+        return vm;
+    }
+
+    [AvaloniaFact]
+    public async Task Preflight_BrowseOnly_BlocksOwnership()
+    {
+        using var vm = await SelectAsync("dz-sa-015", LauncherAccessPolicy.BrowseOnlyFor("dayz"));
+
+        Assert.Equal(PreflightCheckState.Blocked, vm.PreflightChecks.Single(c => c.Label == "Steam / DayZ").State);
+        Assert.Equal("Resolve issues", vm.LaunchButtonLabel);
+        Assert.False(vm.CanPrepareAndLaunch);
+    }
+
+    [AvaloniaFact]
+    public async Task Preflight_VanillaIsReadyToJoin_ModdedOffersToPrepare()
+    {
+        using var vm = await SelectAsync("dz-sa-015");
+
+        Assert.NotEmpty(vm.PreflightChecks);
+        Assert.All(vm.PreflightChecks, c => Assert.Equal(PreflightCheckState.Passed, c.State));
+        Assert.Equal("Join", vm.LaunchButtonLabel);
+        Assert.True(vm.CanPrepareAndLaunch);
+        Assert.Equal("Vanilla server", vm.ModPlanSummary);
+
+        vm.SelectedServer = vm.Servers.Single(r => r.Id == "dz-eu-010");
+        await vm.RefreshSelectionExperienceAsync();
+
+        Assert.Equal("Prepare & Join", vm.LaunchButtonLabel);
+        Assert.True(vm.CanPrepareAndLaunch);
+        Assert.Equal(PreflightCheckState.Warning, vm.PreflightChecks.Single(c => c.Label == "Required mods").State);
+        Assert.Equal(3, vm.PlannedMods.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Selection_ShowsHistory_ChangesSinceTheLastVisit_AndTheIntelligenceRange()
+    {
+        using var vm = await SelectAsync("dz-eu-001");
+
+        Assert.True(vm.HasServerHistory);
+        Assert.StartsWith("24h average", vm.ServerHistorySummary);
+        Assert.Equal("7d ago", vm.ServerHistoryGraphLeftLabel);
+        Assert.False(vm.HasVisitBaseline);
+        Assert.Equal("Changes will appear after your first successful join.", vm.ServerChangesSummary);
+
+        var row = vm.SelectedServer!;
+        await new ServerVisitSnapshotStore().RecordAsync(new ServerVisitSnapshot(row.Id, row.Name, "livonia", row.Server.MaxPlayers,
+            ["1559212036"], DateTimeOffset.UtcNow.AddHours(-2)));
+        await vm.RefreshSelectionExperienceAsync();
+
+        Assert.Equal("Since you played 2h ago", vm.ServerChangesSummary);
+        Assert.Equal(["Map changed: livonia → chernarusplus", "+3 required mods"], vm.ServerChanges);
+
+        await vm.RefreshServerIntelligenceAsync();
+        Assert.True(vm.HasServerIntelligence && vm.IsIntelligence24Hours);
+        var day = vm.IntelligenceChartPoints;
+        Assert.All(day, p => Assert.True(p.At > DateTimeOffset.UtcNow.AddDays(-1.1)));
+        vm.SetIntelligenceRangeCommand.Execute("7d");
+
+        Assert.True(vm.IsIntelligence7Days);
+        Assert.False(vm.IsIntelligence24Hours);
+        var intelligence = await vm.ApiClient.GetServerIntelligenceAsync("dz-eu-001", TestContext.Current.CancellationToken);
+        Assert.Equal(intelligence!.Last7DayPoints.Count, vm.IntelligenceChartPoints.Count);
+        Assert.True(vm.IntelligenceChartPoints.Count > day.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Refresh_WhenTheApiIsDown_ListsServersFromTheSteamMaster()
+    {
+        using var dead = new TcpListener(IPAddress.Loopback, 0);
+        dead.Start();
+        var deadPort = ((IPEndPoint)dead.LocalEndpoint).Port;
+        dead.Stop();
+        using var responder = new MasterResponder();
+        Environment.SetEnvironmentVariable("LAUNCHER_API_URL", $"http://127.0.0.1:{deadPort}/");
+        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_MASTER", $"127.0.0.1:{responder.Port}");
+        using var vm = New();
+
+        await vm.RefreshCommand.ExecuteAsync(null);
+
+        var row = Assert.Single(vm.Servers);
+        Assert.Equal($"steam:127.0.0.1:{responder.Port}", row.Id);
+        Assert.Equal("Stand-in Hive", row.Name);
+    }
+
+    /// <summary>One UDP port that lists itself as the master server and answers A2S_INFO without a challenge.</summary>
+    private sealed class MasterResponder : IDisposable
+    {
+        private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
+        private readonly CancellationTokenSource _stop = new();
+
+        public MasterResponder() => _ = ServeAsync();
+
+        public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
+
+        private async Task ServeAsync()
+        {
+            try
+            {
+                while (true)
+                {
+                    var request = await _udp.ReceiveAsync(_stop.Token);
+                    byte[] reply = request.Buffer[0] == 0x31
+                        ? [0xFF, 0xFF, 0xFF, 0xFF, 0x66, 0x0A, 127, 0, 0, 1, (byte)(Port >> 8), (byte)Port]
+                        : [0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17, .. Strings("Stand-in Hive", "chernarusplus", "dayz", "DayZ"), 0, 0, 12, 60, 0,
+                            (byte)'d', (byte)'l', 0, 1, .. Strings("1.28"), 0x80 | 0x20, .. BitConverter.GetBytes((ushort)2302), .. Strings("battleye")];
+                    await _udp.SendAsync(reply, request.RemoteEndPoint, _stop.Token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        private static byte[] Strings(params string[] values) => Encoding.UTF8.GetBytes(string.Concat(values.Select(v => v + "\0")));
+
+        public void Dispose()
+        {
+            _stop.Cancel();
+            _udp.Dispose();
+        }
+    }
+}
