@@ -44,10 +44,10 @@ public sealed partial class ServerRowViewModel : ViewModelBase
     /// <summary>Current and maximum players, for example "12/60".</summary>
     public string Players => $"{_server.Players}/{_server.MaxPlayers}";
 
-    /// <summary>"Vanilla" without mods, "1 mod" for one, otherwise "3 mods".</summary>
+    /// <summary>"1 mod" for one, "3 mods" for more; without a known count "Modded" or "Vanilla".</summary>
     public string ModsLabel => _server.ModCount switch
     {
-        <= 0 => "Vanilla",
+        <= 0 => _server.Modded ? "Modded" : "Vanilla",
         1 => "1 mod",
         var count => $"{count} mods"
     };
