@@ -1,7 +1,9 @@
 using Avalonia.Headless.XUnit;
 using Launcher.Core.Models;
 using Launcher.Desktop.ViewModels;
+using Launcher.GameAdapters.DayZ;
 using Launcher.Infrastructure;
+using Steamworks;
 using Xunit;
 
 namespace Launcher.Desktop.Tests;
@@ -55,6 +57,46 @@ public class WorkshopTests
         Assert.All(page.ServerMods.SkipLast(1), row => Assert.Contains(row.StatusText, new[] { "Installed", "Update" }));
         Assert.Equal(page.ServerMods.Count(row => row.StatusText is "Download" or "Update"), page.MissingModCount);
         Assert.StartsWith("Test server", page.SelectedServerSummary);
+    }
+
+    [AvaloniaFact]
+    public async Task DownloadMissingModsFillsTheGapsWithProgress()
+    {
+        var content = UseSteamCopy();
+        using var steam = new DayZSteamworksSession();
+        Assert.True(steam.TryInitialize(out _));
+        // Test code only: the Steam stand-in answers "not owned" otherwise.
+        lock (SteamApps.OwnedApps) SteamApps.OwnedApps.Add(DayZSteamworksSession.AppId);
+        try
+        {
+            using var servers = new ServersViewModel(initialize: false);
+            using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
+            servers.SetShowcaseCatalogue(
+                [new ServerSummary("srv-1", "dayz", "Test server", "chernarusplus", "EU", 10, 60,
+                    new ServerEndpoint("127.0.0.1", 2302, 27016), 2, true, false, false, false, true, true, false)],
+                "srv-1");
+            await page.ShowServerModsAsync(servers.SelectedServer!,
+                [new ModReference("2545327648", "Dabs Framework", 0), new ModReference("2116151222", "DayZ-Expansion-Bundle", 1)],
+                TestContext.Current.CancellationToken);
+            Assert.Equal(2, page.MissingModCount);
+            var progress = new List<double>();
+            page.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(WorkshopViewModel.ActivityProgress)) progress.Add(page.ActivityProgress);
+            };
+
+            await page.DownloadMissingModsCommand.ExecuteAsync(null);
+
+            Assert.Null(page.ErrorText);
+            Assert.Equal(0, page.MissingModCount);
+            Assert.True(Directory.Exists(Path.Combine(content, "2545327648")));
+            Assert.True(Directory.Exists(Path.Combine(content, "2116151222")));
+            Assert.Contains(progress, percent => percent > 0);
+        }
+        finally
+        {
+            lock (SteamApps.OwnedApps) SteamApps.OwnedApps.Remove(DayZSteamworksSession.AppId);
+        }
     }
 
     [AvaloniaFact]
