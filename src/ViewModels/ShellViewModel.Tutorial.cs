@@ -44,6 +44,8 @@ public partial class ShellViewModel
             "Launch options and Discord presence are on this page too."),
     ];
 
+    private const int JoinStep = 4;
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanGoBackInTutorial))]
     private bool _isTutorialOpen;
@@ -104,7 +106,13 @@ public partial class ShellViewModel
     [RelayCommand]
     private void SkipTutorial() => IsTutorialOpen = false;
 
-    private void ShowTutorialPage() => CurrentPage = CurrentStep.Page(this);
+    // The Join button exists only for a selected server, so the Join step selects the first listed one when none is.
+    private void ShowTutorialPage()
+    {
+        CurrentPage = CurrentStep.Page(this);
+        if (TutorialProgress == JoinStep && Servers.SelectedServer is null)
+            Servers.SelectedServer = Servers.Servers.FirstOrDefault();
+    }
 
     private sealed record TutorialStep(
         Func<ShellViewModel, object> Page, string Title, string Description, string ActionHint, string Tip);
