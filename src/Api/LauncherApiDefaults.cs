@@ -4,7 +4,7 @@ namespace Launcher.Api;
 public static class LauncherApiDefaults
 {
     /// <summary>The platform's own host, used when LAUNCHER_API_URL is not set.</summary>
-    public const string DefaultBaseUrl = "https://api.taldano.app/";
+    private const string DefaultBaseUrl = "https://api.taldano.app/";
 
     /// <summary>
     /// Returns LAUNCHER_API_URL when it is set and not blank, else <see cref="DefaultBaseUrl"/>. The result always

@@ -31,7 +31,7 @@ public sealed class PlatformApiClient
         Timeout = TimeSpan.FromSeconds(30),
     });
 
-    /// <summary>Reads the launcher configuration (featured communities, Discord).</summary>
+    /// <summary>Reads the launcher configuration (featured communities, Discord, notices, launcher update).</summary>
     public Task<LauncherConfigDto?> GetConfigAsync(CancellationToken ct) =>
         GetAsync<LauncherConfigDto>("config", nullWhenMissing: false, ct);
 

@@ -20,12 +20,14 @@ public static class SteamLibrary
 
     /// <summary>
     /// The library folders listed in libraryfolders.vdf, as full paths; only the Steam folder itself when the
-    /// file is missing or unreadable.
+    /// file is missing or unreadable. Plain values beside the library entries (such as "contentstatsid") are
+    /// skipped.
     /// </summary>
     public static IReadOnlyList<string> GetLibraryFolders()
     {
         var steam = Path.GetFullPath(SteamPath);
         var folders = ReadKeyValues(Path.Combine(steam, "steamapps", "libraryfolders.vdf"))?.Children
+            .Where(library => library.Value.ValueType == KVValueType.Collection)
             .Select(library => (string?)library["path"])
             .Where(path => !string.IsNullOrWhiteSpace(path))
             .Select(path => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path!, steam)))

@@ -55,9 +55,9 @@ public abstract partial class SteamWorkshopContentService : IWorkshopContentServ
     /// <summary>
     /// Downloads the mods that are missing or outdated through Steamworks in load order, reporting the
     /// percentage over all of them, and returns every mod's folder in load order. Throws
-    /// <see cref="InvalidOperationException"/> when a mod is unsupported or unknown to Steam, when Steam does not
-    /// confirm ownership of the game (only checked when something must be downloaded), or when the required game
-    /// executable is missing.
+    /// <see cref="InvalidOperationException"/> when a mod is unsupported, when a mod to download is unknown to
+    /// Steam, when Steam does not confirm ownership of the game (only checked when something must be downloaded),
+    /// or when the required game executable is missing.
     /// </summary>
     public async Task<IReadOnlyList<string>> PrepareAsync(IReadOnlyList<ModReference> mods,
         IProgress<WorkshopDownloadProgress>? progress, CancellationToken ct)
@@ -117,7 +117,7 @@ public abstract partial class SteamWorkshopContentService : IWorkshopContentServ
 
     /// <summary>
     /// The item folders in the Workshop content folder: name from meta.cpp or mod.cpp (else the id), total size,
-    /// and the update time Steam recorded (else the folder's last write time); sorted by name.
+    /// and the update time Steam recorded (null when none); sorted by name.
     /// </summary>
     public Task<IReadOnlyList<InstalledWorkshopMod>> ListInstalledAsync(CancellationToken ct) => Task.Run(() =>
     {
@@ -135,9 +135,7 @@ public abstract partial class SteamWorkshopContentService : IWorkshopContentServ
                 ReadModName(folder.FullName) ?? folder.Name,
                 folder.FullName,
                 FolderSize(folder.FullName),
-                recorded.TryGetValue(folder.Name, out var updated)
-                    ? DateTimeOffset.FromUnixTimeSeconds(updated)
-                    : new DateTimeOffset(folder.LastWriteTimeUtc)))
+                recorded.TryGetValue(folder.Name, out var updated) ? DateTimeOffset.FromUnixTimeSeconds(updated) : null))
             .OrderBy(mod => mod.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }, ct);

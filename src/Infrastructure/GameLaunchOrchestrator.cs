@@ -5,8 +5,8 @@ using Launcher.Core.Security;
 
 namespace Launcher.Infrastructure;
 
-/// <summary>The started game (null when nothing was started) and the command line it got.</summary>
-public sealed record LaunchResult(ProcessLaunchSession? Process, GameLaunchCommand Command);
+/// <summary>The started game.</summary>
+public sealed record LaunchResult(ProcessLaunchSession Process);
 
 /// <summary>
 /// Joins a server: takes its launch manifest, checks that this session may launch the game,
@@ -84,7 +84,7 @@ public sealed class GameLaunchOrchestrator(
 
         var command = adapter.BuildCommand(manifest, install, modDirectories);
         logger.Info($"Launching {gameName} for {manifest.ServerId} with {modDirectories.Count} mod(s).");
-        return new LaunchResult(launcher.Start(command), command);
+        return new LaunchResult(launcher.Start(command));
     }
 
     private static T ForGame<T>(IReadOnlyList<T> items, Func<T, string> gameIdOf, string gameId, string gameName) where T : class =>

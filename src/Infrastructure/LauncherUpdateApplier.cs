@@ -1,7 +1,7 @@
 namespace Launcher.Infrastructure;
 
 /// <summary>Manages the temp folder that launcher updates are downloaded to.</summary>
-public static partial class LauncherUpdateApplier
+public static class LauncherUpdateApplier
 {
     /// <summary>The launcher's own update folder inside the system temp folder.</summary>
     public static string UpdateDirectory { get; } =

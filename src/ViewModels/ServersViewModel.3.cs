@@ -227,6 +227,17 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
+    /// Takes the favourite ids again from the store after another part of the launcher changed it
+    /// (the HTML import), so the next toggle does not save over them, then refreshes the list so the
+    /// new favourites are matched and shown.
+    /// </summary>
+    public async Task ReloadFavoritesAsync()
+    {
+        _favoriteIds = await _favorites.LoadAsync();
+        await RefreshAsync();
+    }
+
+    /// <summary>
     /// Launch is disabled while the check runs, and the prior CanPrepareAndLaunch is kept so it can
     /// be restored when detection fails, times out or throws.
     /// </summary>

@@ -102,8 +102,8 @@ public partial class ShellViewModel : ViewModelBase, IDisposable
     /// <summary>
     /// Adds every server address listed in an HTML file (a ReBanTools export: "1.2.3.4:2302" or
     /// "host.example.com:2302", the port taken as the query port) to the favourites as a direct-query id
-    /// "steam:&lt;host&gt;:&lt;port&gt;", refreshes the servers page (which loads the favourites and lists those
-    /// it can match by query endpoint) and reports the count in the status line. Never throws: a file without addresses and any error are reported in the status line too.
+    /// "steam:&lt;host&gt;:&lt;port&gt;", has the servers page reload its favourites and refresh (listing those it
+    /// can match by query endpoint) and reports the count in the status line. Never throws: a file without addresses and any error are reported in the status line too.
     /// </summary>
     public async Task ImportReBanToolsHtmlAsync(string path)
     {
@@ -121,7 +121,7 @@ public partial class ShellViewModel : ViewModelBase, IDisposable
             var favorites = await _favorites.LoadAsync(_shutdown.Token);
             favorites.UnionWith(ids);
             await _favorites.SaveAsync(favorites, _shutdown.Token);
-            await Servers.RefreshCommand.ExecuteAsync(null);
+            await Servers.ReloadFavoritesAsync();
             StatusText = $"Imported {ids.Count} {(ids.Count == 1 ? "server" : "servers")} from {fileName} into favorites.";
         }
         catch (Exception ex)

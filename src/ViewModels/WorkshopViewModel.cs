@@ -101,26 +101,15 @@ public partial class WorkshopViewModel : ViewModelBase, IDisposable
     private async Task ScanAsync(CancellationToken ct)
     {
         var game = SelectedGame;
-        IsBusy = true;
-        ErrorText = null;
         StatusText = $"Scanning for {game} Workshop mods…";
-        try
+        await RunBusyAsync(async () =>
         {
             var mods = await WorkshopFor(GameIdOf(game)).ListInstalledAsync(ct);
             var usage = await _usage.LoadAsync(ct);
             var now = DateTimeOffset.UtcNow;
             ShowInstalled(mods.Select(mod => new InstalledWorkshopModRowViewModel(mod, usage.GetValueOrDefault(mod.WorkshopId), now)).ToList());
             StatusText = mods.Count == 0 ? $"No {game} Workshop mods found on this PC." : $"Found {mods.Count} {game} Workshop mods.";
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            ErrorText = "Installed mods could not be read: " + ex.Message;
-            StatusText = "Scan failed.";
-        }
-        finally
-        {
-            IsBusy = false;
-        }
+        }, "Installed mods could not be read: ", "Scan failed.");
     }
 
     /// <summary>
@@ -137,25 +126,14 @@ public partial class WorkshopViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        IsBusy = true;
-        ErrorText = null;
         StatusText = $"Reading the mods of {server.Name}…";
-        try
+        await RunBusyAsync(async () =>
         {
             var mods = DayZSteamServerBrowser.TryParseSteamId(server.Id, out var address, out var port)
                 ? await DayZSteamServerBrowser.ReadModsAsync(address, port, ct)
                 : await _servers.ApiClient.GetServerModsAsync(server.Id, ct);
             await ShowServerModsAsync(server, mods, ct);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            ErrorText = "The server's mods could not be read: " + ex.Message;
-            StatusText = "Could not check the server's mods.";
-        }
-        finally
-        {
-            IsBusy = false;
-        }
+        }, "The server's mods could not be read: ", "Could not check the server's mods.");
     }
 
     /// <summary>Plans <paramref name="mods"/> with the Workshop service of the server's game and shows the rows.</summary>
@@ -197,8 +175,6 @@ public partial class WorkshopViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        IsBusy = true;
-        ErrorText = null;
         ActivityProgress = 0;
         ActivityText = "Preparing downloads…";
         var progress = new Progress<WorkshopDownloadProgress>(update =>
@@ -206,21 +182,12 @@ public partial class WorkshopViewModel : ViewModelBase, IDisposable
             ActivityText = update.Message;
             ActivityProgress = update.Percent ?? ActivityProgress;
         });
-        try
+        await RunBusyAsync(async () =>
         {
             await WorkshopFor(server.GameId).PrepareAsync(_serverModList, progress, ct);
             await ShowServerModsAsync(server, _serverModList, ct);
             StatusText = MissingModCount == 0 ? "Missing mods downloaded." : $"{MissingModCount} mod(s) still missing.";
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            ErrorText = "Mods could not be downloaded: " + ex.Message;
-            StatusText = "Download failed.";
-        }
-        finally
-        {
-            IsBusy = false;
-        }
+        }, "Mods could not be downloaded: ", "Download failed.");
     }
 
     /// <summary>Ticks the mods unused for <see cref="UnusedPeriod"/> (see <see cref="IsUnused"/>) and unticks the rest.</summary>
@@ -264,24 +231,39 @@ public partial class WorkshopViewModel : ViewModelBase, IDisposable
             return;
         }
 
+        if (!await RunBusyAsync(() => WorkshopFor(GameIdOf(SelectedGame)).RemoveAsync(ids, ct), "Mods could not be removed: ", "Removal failed."))
+        {
+            return;
+        }
+
+        await ScanAsync(ct);
+        StatusText = $"Removed {ids.Count} mod(s).";
+    }
+
+    /// <summary>
+    /// Runs <paramref name="work"/> with <see cref="IsBusy"/> set and the error line cleared. A failure other than a
+    /// cancellation shows <paramref name="errorPrefix"/> with its message and <paramref name="failedStatus"/>.
+    /// Returns false after such a failure.
+    /// </summary>
+    private async Task<bool> RunBusyAsync(Func<Task> work, string errorPrefix, string failedStatus)
+    {
         IsBusy = true;
         ErrorText = null;
         try
         {
-            await WorkshopFor(GameIdOf(SelectedGame)).RemoveAsync(ids, ct);
+            await work();
+            return true;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            ErrorText = "Mods could not be removed: " + ex.Message;
-            return;
+            ErrorText = errorPrefix + ex.Message;
+            StatusText = failedStatus;
+            return false;
         }
         finally
         {
             IsBusy = false;
         }
-
-        await ScanAsync(ct);
-        StatusText = $"Removed {ids.Count} mod(s).";
     }
 
     private void ShowInstalled(IReadOnlyList<InstalledWorkshopModRowViewModel> rows)

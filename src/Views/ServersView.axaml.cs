@@ -1,15 +1,16 @@
 using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Data.Converters;
+using Avalonia.Threading;
 using Launcher.Core.Models;
 using Launcher.Desktop.ViewModels;
 
 namespace Launcher.Desktop.Views;
 
 /// <summary>
-/// The Find servers page. When the selected server of its <see cref="ServersViewModel"/> changes,
-/// it starts the readiness/history refresh, the DayZ version check and the intelligence load; the
-/// tasks are not awaited because each reports its own errors through the view model.
+/// The Find servers page. When the selected server of its <see cref="ServersViewModel"/> changes to
+/// another row, it starts the readiness/history refresh, the DayZ version check and the intelligence
+/// load; the tasks are not awaited because each reports its own errors through the view model.
 /// </summary>
 public partial class ServersView : UserControl
 {
@@ -23,6 +24,8 @@ public partial class ServersView : UserControl
             .ToList());
 
     private ServersViewModel? _viewModel;
+    // The row whose details were last loaded (or that was selected when the view model was attached).
+    private ServerRowViewModel? _shownServer;
 
     public ServersView()
     {
@@ -38,6 +41,7 @@ public partial class ServersView : UserControl
         }
 
         _viewModel = viewModel;
+        _shownServer = viewModel?.SelectedServer;
         if (_viewModel is not null)
         {
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
@@ -51,8 +55,19 @@ public partial class ServersView : UserControl
             return;
         }
 
-        _ = viewModel.RefreshSelectionExperienceAsync();
-        _ = viewModel.RefreshDayZUpdateGateAsync();
-        _ = viewModel.RefreshServerIntelligenceAsync();
+        // Rebuilding the list clears the selection and selects the same row again at once; the loads wait for the
+        // dispatcher, so such a pair ends on the row already shown and reloads nothing.
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (ReferenceEquals(viewModel.SelectedServer, _shownServer))
+            {
+                return;
+            }
+
+            _shownServer = viewModel.SelectedServer;
+            _ = viewModel.RefreshSelectionExperienceAsync();
+            _ = viewModel.RefreshDayZUpdateGateAsync();
+            _ = viewModel.RefreshServerIntelligenceAsync();
+        });
     }
 }

@@ -4,20 +4,16 @@
 // <Steam folder>/depot/workshop/<appid>/<id>/, whose item.json holds the title and timeupdated.
 namespace Steamworks;
 
-/// <summary>The Steam client connection, one app at a time, like the SDK's process-wide client.</summary>
+/// <summary>The Steam client connection, process-wide like the SDK's.</summary>
 public static class SteamClient
 {
-    private static readonly Lock _gate = new();
-
     /// <summary>True between a successful <see cref="Init"/> and <see cref="Shutdown"/>.</summary>
     public static bool IsValid { get; private set; }
 
-    /// <summary>The app id the client was initialised for (0 when not initialised).</summary>
-    public static uint AppId { get; private set; }
-
     /// <summary>
-    /// Connects to the Steam client in <paramref name="steamPath"/> for <paramref name="appId"/>. Throws
-    /// <see cref="InvalidOperationException"/> when that Steam folder does not exist (Steam is not installed).
+    /// Connects to the Steam client in <paramref name="steamPath"/> for <paramref name="appId"/> (taken as the SDK
+    /// takes it; the stand-in's answers do not depend on it). Throws <see cref="InvalidOperationException"/> when
+    /// that Steam folder does not exist (Steam is not installed).
     /// </summary>
     public static void Init(uint appId, string steamPath)
     {
@@ -26,20 +22,9 @@ public static class SteamClient
             throw new InvalidOperationException($"Steam is not installed or not running (no Steam folder at {steamPath}).");
         }
 
-        lock (_gate)
-        {
-            AppId = appId;
-            IsValid = true;
-        }
+        IsValid = true;
     }
 
     /// <summary>Disconnects from the Steam client.</summary>
-    public static void Shutdown()
-    {
-        lock (_gate)
-        {
-            AppId = 0;
-            IsValid = false;
-        }
-    }
+    public static void Shutdown() => IsValid = false;
 }

@@ -96,7 +96,6 @@ public static class SteamUGC
         {
             installed = new KVObject("WorkshopItemsInstalled", Array.Empty<KVObject>());
             doc.Add(installed);
-            installed = doc.Children.First(c => c.Name == "WorkshopItemsInstalled");
         }
 
         var id = item.Id.ToString();

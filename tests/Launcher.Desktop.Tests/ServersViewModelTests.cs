@@ -18,21 +18,13 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
 {
     private static readonly string[] Variables = ["LAUNCHER_API_URL", "LAUNCHER_STEAM_PATH", "LAUNCHER_STEAM_MASTER"];
     private readonly string?[] _previous = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
-    private readonly string _steam = Path.Combine(TestEnvironment.Root, "steam-" + Guid.NewGuid().ToString("N"));
+    private readonly string _steam = JoinTests.CopySteamStandIn();
     private readonly LauncherSettingsStore _settings;
     private readonly LauncherSettings _savedSettings;
 
     public ServersViewModelTests(PlatformApiClientTests.StandIn api)
     {
         TestEnvironment.Init();
-        var source = Path.Combine(TestEnvironment.RepoRoot, "stubs", "steam");
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_steam, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
         Environment.SetEnvironmentVariable("LAUNCHER_API_URL", api.BaseUrl);
         Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", _steam);
         _settings = new LauncherSettingsStore();

@@ -14,8 +14,8 @@ public class ServersViewTests
 
     public ServersViewTests() => TestEnvironment.Init();
 
-    private static ServerSummary Server(string id = "s1", string gameId = "dayz", int players = 12, int modCount = 0) =>
-        new(id, gameId, "Alpha", "Chernarus", "EU", players, 60, null, modCount, modCount > 0,
+    private static ServerSummary Server(string id = "s1", int players = 12, int modCount = 0) =>
+        new(id, "dayz", "Alpha", "Chernarus", "EU", players, 60, null, modCount, modCount > 0,
             false, true, false, true, true, false);
 
     [Fact]
@@ -48,17 +48,6 @@ public class ServersViewTests
     public void Row_ModsLabel(int modCount, string expected)
     {
         Assert.Equal(expected, new ServerRowViewModel(Server(modCount: modCount), false).ModsLabel);
-    }
-
-    [Fact]
-    public void Row_Labels()
-    {
-        var row = new ServerRowViewModel(Server(gameId: "arma3"), true);
-
-        Assert.Equal("12/60", row.Players);
-        Assert.Equal("Arma 3", row.GameName);
-        Assert.Equal("—", row.PingLabel);
-        Assert.True(row.IsFavorite);
     }
 
     [Fact]

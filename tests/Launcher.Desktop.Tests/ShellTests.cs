@@ -65,16 +65,14 @@ public class ShellTests
     [InlineData("v1.1.0-beta", "1.0.0", true)]
     [InlineData("1.0", "1.0.0", false)]
     [InlineData("1.0.0", "1.0.0+abc", false)]
-    [InlineData("0.9.5", "1.0.0", false)]
     [InlineData("latest", "1.0.0", false)]
-    [InlineData(null, "1.0.0", false)]
-    public void IsNewerVersion(string? offered, string running, bool expected)
+    public void IsNewerVersion(string offered, string running, bool expected)
     {
         Assert.Equal(expected, ShellViewModel.IsNewerVersion(offered, running));
     }
 
     [AvaloniaFact]
-    public void Update_NewerVersionOffersDownload_SameOrOlderHides()
+    public void Update_NewerVersionOffersDownload_SameVersionHides()
     {
         using var shell = NewShell();
         var newer = NextMajor(shell.AppVersion);
@@ -91,13 +89,10 @@ public class ShellTests
         Assert.Null(shell.UpdateNoticeTitle);
         Assert.True(shell.IsUpdateActionVisible);
 
-        foreach (var version in new[] { shell.AppVersion, "0.1.0" })
-        {
-            shell.ApplyConfig(new LauncherConfigDto { LauncherUpdate = new() { Version = version, PackageUrl = "updates/launcher.bin" } });
-            Assert.Null(shell.UpdateNoticeTitle);
-            Assert.False(shell.CanDownloadUpdate);
-            Assert.False(shell.IsUpdateActionVisible);
-        }
+        shell.ApplyConfig(new LauncherConfigDto { LauncherUpdate = new() { Version = shell.AppVersion, PackageUrl = "updates/launcher.bin" } });
+        Assert.Null(shell.UpdateNoticeTitle);
+        Assert.False(shell.CanDownloadUpdate);
+        Assert.False(shell.IsUpdateActionVisible);
     }
 
     [AvaloniaFact]

@@ -143,15 +143,7 @@ public class WorkshopTests
     /// <summary>Copies stubs/steam to a fresh folder, points LAUNCHER_STEAM_PATH at it and returns its DayZ Workshop content folder.</summary>
     private static string UseSteamCopy()
     {
-        var source = Path.Combine(TestEnvironment.RepoRoot, "stubs", "steam");
-        var target = Path.Combine(TestEnvironment.Root, "steam-" + Guid.NewGuid().ToString("N"));
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(target, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
-
+        var target = JoinTests.CopySteamStandIn();
         Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", target);
         return Path.Combine(target, "steamapps", "workshop", "content", "221100");
     }

@@ -11,9 +11,6 @@ public sealed record LaunchManifest(
     DateTimeOffset ExpiresAt,
     LaunchManifestFields Fields)
 {
-    /// <summary>How long a locally built manifest stays valid.</summary>
-    public static readonly TimeSpan SteamServerLifetime = TimeSpan.FromMinutes(10);
-
     /// <summary>
     /// Builds a manifest for a Steam-discovered server from its summary: address and port from its
     /// endpoint, a password requirement from Passworded, valid for ten minutes from now. Throws
@@ -28,7 +25,7 @@ public sealed record LaunchManifest(
             server.Id,
             server.GameId,
             now,
-            now + SteamServerLifetime,
+            now.AddMinutes(10),
             new LaunchManifestFields(endpoint.Host, endpoint.Port, server.Passworded, mods));
     }
 }

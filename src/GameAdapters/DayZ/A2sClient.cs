@@ -17,7 +17,7 @@ internal sealed record A2sInfo(string Name, string Map, int Players, int MaxPlay
 /// </summary>
 internal static class A2sClient
 {
-    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(1.5);
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(1.5);
 
     private static readonly byte[] InfoRequest = [0xFF, 0xFF, 0xFF, 0xFF, 0x54, .. Encoding.ASCII.GetBytes("Source Engine Query\0")];
     private static readonly byte[] RulesRequest = [0xFF, 0xFF, 0xFF, 0xFF, 0x56];
@@ -112,7 +112,7 @@ internal static class A2sClient
     }
 
     /// <summary>Parses an A2S_INFO answer starting at its type byte 0x49.</summary>
-    internal static A2sInfo ParseInfo(byte[] data)
+    private static A2sInfo ParseInfo(byte[] data)
     {
         var pos = 2; // type, protocol
         var name = ReadString(data, ref pos);
@@ -140,7 +140,7 @@ internal static class A2sClient
     }
 
     /// <summary>Parses an A2S_RULES answer starting at its type byte 0x45: a 16-bit count, then name/value pairs.</summary>
-    internal static IReadOnlyDictionary<string, string> ParseRules(byte[] data)
+    private static IReadOnlyDictionary<string, string> ParseRules(byte[] data)
     {
         var count = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(1));
         var rules = new Dictionary<string, string>(count, StringComparer.Ordinal);

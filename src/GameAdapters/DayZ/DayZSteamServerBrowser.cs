@@ -62,17 +62,18 @@ public static class DayZSteamServerBrowser
         {
             var page = await A2sClient.QueryMasterPageAsync(master, seed, DayZFilter, ct);
             var done = page.Count == 0 || page[^1].Port == 0 && page[^1].Address.Equals(IPAddress.Any);
-            endpoints.AddRange(done && page.Count > 0 ? page.Take(page.Count - 1) : page);
+            endpoints.AddRange(done ? page.SkipLast(1) : page);
             var next = page.Count > 0 ? page[^1].ToString() : seed;
             if (done || next == seed)
                 break;
             seed = next;
         }
-        progress.Report((0, endpoints.Count));
+        var servers = endpoints.Distinct().ToList();
+        progress.Report((0, servers.Count));
 
         var asked = 0;
         using var gate = new SemaphoreSlim(16);
-        var summaries = await Task.WhenAll(endpoints.Distinct().Select(async endpoint =>
+        var summaries = await Task.WhenAll(servers.Select(async endpoint =>
         {
             await gate.WaitAsync(ct);
             try
@@ -87,7 +88,7 @@ public static class DayZSteamServerBrowser
             finally
             {
                 gate.Release();
-                progress.Report((Interlocked.Increment(ref asked), endpoints.Count));
+                progress.Report((Interlocked.Increment(ref asked), servers.Count));
             }
         }));
 
