@@ -25,7 +25,7 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
 {
     private readonly string? _apiUrl = Environment.GetEnvironmentVariable("LAUNCHER_API_URL");
     private readonly string? _steamPath = Environment.GetEnvironmentVariable("LAUNCHER_STEAM_PATH");
-    private readonly string _steam = CopySteamStandIn();
+    private readonly string _steam = TestEnvironment.CopySteamStandIn();
     private readonly DayZSteamworksSession _session = new();
     private readonly LauncherSettingsStore _settings;
     private readonly LauncherSettings _savedSettings;
@@ -59,21 +59,6 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
         Environment.SetEnvironmentVariable("LAUNCHER_API_URL", _apiUrl);
         Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", _steamPath);
         Directory.Delete(_steam, recursive: true);
-    }
-
-    /// <summary>Copies stubs/steam to a fresh folder under the test root and returns that folder.</summary>
-    internal static string CopySteamStandIn()
-    {
-        var source = Path.Combine(TestEnvironment.RepoRoot, "stubs", "steam");
-        var target = Path.Combine(TestEnvironment.Root, "steam-" + Guid.NewGuid().ToString("N"));
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(target, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
-
-        return target;
     }
 
     private string Log(string game) => Path.Combine(_steam, "steamapps", "common", game, "launch-args.log");

@@ -18,7 +18,7 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
 {
     private static readonly string[] Variables = ["LAUNCHER_API_URL", "LAUNCHER_STEAM_PATH", "LAUNCHER_STEAM_MASTER"];
     private readonly string?[] _previous = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
-    private readonly string _steam = JoinTests.CopySteamStandIn();
+    private readonly string _steam = TestEnvironment.CopySteamStandIn();
     private readonly LauncherSettingsStore _settings;
     private readonly LauncherSettings _savedSettings;
 

@@ -17,15 +17,7 @@ public sealed class SteamTests : IDisposable
     public SteamTests()
     {
         TestEnvironment.Init();
-        _steam = Directory.CreateTempSubdirectory("steam-").FullName;
-        var source = Path.Combine(TestEnvironment.RepoRoot, "stubs", "steam");
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_steam, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
+        _steam = TestEnvironment.CopySteamStandIn();
         Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", _steam);
     }
 

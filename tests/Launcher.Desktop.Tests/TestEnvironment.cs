@@ -44,6 +44,21 @@ public static class TestEnvironment
         }
     }
 
+    /// <summary>Copies stubs/steam to a fresh folder under the test root and returns that folder.</summary>
+    public static string CopySteamStandIn()
+    {
+        var source = Path.Combine(TestEnvironment.RepoRoot, "stubs", "steam");
+        var target = Path.Combine(TestEnvironment.Root, "steam-" + Guid.NewGuid().ToString("N"));
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(target, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+
+        return target;
+    }
+
     public static AppBuilder BuildAvaloniaApp()
     {
         Init();

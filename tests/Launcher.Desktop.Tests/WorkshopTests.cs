@@ -143,7 +143,7 @@ public class WorkshopTests
     /// <summary>Copies stubs/steam to a fresh folder, points LAUNCHER_STEAM_PATH at it and returns its DayZ Workshop content folder.</summary>
     private static string UseSteamCopy()
     {
-        var target = JoinTests.CopySteamStandIn();
+        var target = TestEnvironment.CopySteamStandIn();
         Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", target);
         return Path.Combine(target, "steamapps", "workshop", "content", "221100");
     }
