@@ -4,8 +4,10 @@
 //    query endpoints a few per page, ending with 0.0.0.0:0;
 //  - A2S_INFO (0x54) and A2S_RULES (0x56) on each server's query port, both behind a
 //    per-client challenge (0x41). Servers with "answersRules": false ignore A2S_RULES.
-// The mod list is published in the rules in a plain form ("modCount", "mod0" = "<id>:<name>", …);
-// real DayZ servers pack it into binary rule values.
+// The rules hold a few plain rules and, as DayZ servers publish it, the server's mods as one binary
+// little-endian message (protocol 2, no DLC, the mods in load order, no signatures), escaped
+// (01 -> 01 01, 00 -> 01 02, FF -> 01 03) and cut into chunks of 124 bytes, each a rule whose
+// two-byte name is the chunk's index (from 1) and the chunk count.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
@@ -127,17 +129,28 @@ byte[] Info(GameServer server)
 
 byte[] Rules(GameServer server)
 {
-    var rules = new List<(string Name, string Value)> { ("modCount", server.Mods.Count.ToString()) };
-    rules.AddRange(server.Mods.Select((mod, index) => ($"mod{index}", $"{mod.Id}:{mod.Name}")));
+    var plain = new (string Name, string Value)[] { ("dedicated", "1"), ("island", server.Map), ("platform", "win"), ("requiredVersion", "128") };
+    var message = new List<byte> { 2, 0, 0, 0, (byte)server.Mods.Count };
+    foreach (var mod in server.Mods)
+    {
+        var name = Encoding.UTF8.GetBytes(mod.Name);
+        message.AddRange([0, 0, 0, 0, 4, .. BitConverter.GetBytes(uint.Parse(mod.Id)), (byte)name.Length, .. name]); // hash, id length, id, name
+    }
+    message.Add(0); // signatures
+    var chunks = message.SelectMany(b => b switch { 1 => new byte[] { 1, 1 }, 0 => [1, 2], 0xFF => [1, 3], _ => [b] }).Chunk(124).ToList();
+    var rules = plain.Select(r => (Encoding.UTF8.GetBytes(r.Name), Encoding.UTF8.GetBytes(r.Value)))
+        .Concat(chunks.Select((chunk, i) => (new[] { (byte)(i + 1), (byte)chunks.Count }, chunk)));
     using var stream = new MemoryStream();
     using var w = new BinaryWriter(stream);
     w.Write(-1);
     w.Write((byte)0x45);
-    w.Write((short)rules.Count);
+    w.Write((short)(plain.Length + chunks.Count));
     foreach (var (name, value) in rules)
     {
-        WriteString(w, name);
-        WriteString(w, value);
+        w.Write(name);
+        w.Write((byte)0);
+        w.Write(value);
+        w.Write((byte)0);
     }
     w.Flush();
     return stream.ToArray();

@@ -139,7 +139,19 @@ public class QueryTests
             return r[4] == 0x54
                 ? [0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17, .. Strings("Test Hive", "chernarusplus", "dayz", "DayZ"), 0, 0, 12, 60, 0, (byte)'d', (byte)'l', 0, 1,
                     .. Strings("1.28"), 0x80 | 0x20, .. BitConverter.GetBytes((ushort)2302), .. Strings("battleye,no3rd,privHive,mod")]
-                : [0xFF, 0xFF, 0xFF, 0xFF, 0x45, 3, 0, .. Strings("modCount", "2", "mod0", "1559212036:CF", "mod1", "2116151222:DayZ-Expansion: Core")];
+                : Rules((1559212036, "CF"), (2116151222, "DayZ-Expansion: Core"));
+        }
+
+        /// <summary>
+        /// A2S_RULES as DayZ servers answer: a plain rule and the mod block (one DLC hash, mod hashes that need
+        /// escaping), escaped and cut into 16-byte chunks, sent last chunk first.
+        /// </summary>
+        private static byte[] Rules(params (uint Id, string Name)[] mods)
+        {
+            byte[] message = [2, 0, 1, 0, 9, 9, 9, 9, (byte)mods.Length, .. mods.SelectMany(m => (byte[])[0, 1, 0xFF, 7, 4, .. BitConverter.GetBytes(m.Id), (byte)m.Name.Length, .. Encoding.UTF8.GetBytes(m.Name)]), 0];
+            var chunks = message.SelectMany(b => b switch { 0 => new byte[] { 1, 2 }, 1 => [1, 1], 0xFF => [1, 3], _ => [b] }).Chunk(16).ToList();
+            return [0xFF, 0xFF, 0xFF, 0xFF, 0x45, (byte)(chunks.Count + 1), 0, .. Strings("island", "chernarusplus"),
+                .. chunks.Select((chunk, i) => (byte[])[(byte)(i + 1), (byte)chunks.Count, 0, .. chunk, 0]).Reverse().SelectMany(b => b)];
         }
 
         private static byte[] Strings(params string[] values) => Encoding.UTF8.GetBytes(string.Concat(values.Select(v => v + "\0")));

@@ -139,7 +139,11 @@ internal static class A2sClient
         return new A2sInfo(name, map, players, maxPlayers, passworded, secure, gamePort, keywords);
     }
 
-    /// <summary>Parses an A2S_RULES answer starting at its type byte 0x45: a 16-bit count, then name/value pairs.</summary>
+    /// <summary>
+    /// Parses an A2S_RULES answer starting at its type byte 0x45: a 16-bit count, then name/value pairs.
+    /// Names, and the values of two-byte names (binary chunks), are read as Latin-1, one char per byte;
+    /// other values as UTF-8 text.
+    /// </summary>
     private static IReadOnlyDictionary<string, string> ParseRules(byte[] data)
     {
         var count = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(1));
@@ -147,18 +151,18 @@ internal static class A2sClient
         var pos = 3;
         for (var i = 0; i < count && pos < data.Length; i++)
         {
-            var key = ReadString(data, ref pos);
-            rules[key] = ReadString(data, ref pos);
+            var key = ReadString(data, ref pos, Encoding.Latin1);
+            rules[key] = ReadString(data, ref pos, key.Length == 2 ? Encoding.Latin1 : Encoding.UTF8);
         }
         return rules;
     }
 
-    private static string ReadString(byte[] data, ref int pos)
+    private static string ReadString(byte[] data, ref int pos, Encoding? encoding = null)
     {
         var end = Array.IndexOf(data, (byte)0, pos);
         if (end < 0)
             throw new InvalidDataException("A server answer ended inside a string.");
-        var value = Encoding.UTF8.GetString(data, pos, end - pos);
+        var value = (encoding ?? Encoding.UTF8).GetString(data, pos, end - pos);
         pos = end + 1;
         return value;
     }

@@ -1,4 +1,7 @@
+using System.Buffers.Binary;
 using System.Net;
+using System.Numerics;
+using System.Text;
 using Launcher.Core.Models;
 
 namespace Launcher.GameAdapters.DayZ;
@@ -102,25 +105,34 @@ public static class DayZSteamServerBrowser
     }
 
     /// <summary>
-    /// Reads the server's Workshop mods from its A2S_RULES. Real DayZ servers pack the list into
-    /// binary rule values; this reads the plain form served by the stub in stubs/GameServers:
-    /// "modCount" = N and "mod0" … "mod{N-1}" = "&lt;workshop id&gt;:&lt;name&gt;", in load
-    /// order. No "modCount" rule means a vanilla server. Throws when the server does not answer.
+    /// Reads the server's Workshop mods from its A2S_RULES. DayZ servers publish them as one binary
+    /// message in the rules whose two-byte name is a chunk's index (from 1) and the chunk count: the
+    /// chunks are joined in index order and unescaped in one pass (01 01 → 01, 01 02 → 00, 01 03 → FF).
+    /// The little-endian message holds the protocol version, overflow flags, DLC flags with one hash per
+    /// set bit, then the mod count and per mod its hash, a length byte whose low 4 bits give the size of
+    /// the Workshop id, the id and the UTF-8 name, in load order. No chunks means a vanilla server.
+    /// Throws when the server does not answer.
     /// </summary>
     public static async Task<IReadOnlyList<ModReference>> ReadModsAsync(string host, int port, CancellationToken ct)
     {
         var rules = await A2sClient.QueryRulesAsync(await A2sClient.ResolveAsync(host, port, ct), ct);
-        if (!rules.TryGetValue("modCount", out var countText) || !int.TryParse(countText, out var count))
+        var joined = Encoding.Latin1.GetBytes(string.Concat(rules.Where(r => r.Key.Length == 2).OrderBy(r => r.Key[0]).Select(r => r.Value)));
+        if (joined.Length == 0)
             return [];
+        var message = new List<byte>(joined.Length);
+        for (var i = 0; i < joined.Length; i++)
+            message.Add(joined[i] != 1 ? joined[i] : joined[++i] switch { 2 => (byte)0, 3 => (byte)0xFF, var b => b });
+        var data = message.ToArray();
+        var pos = 4 + 4 * BitOperations.PopCount(BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(2)));
+        var count = data[pos++];
         var mods = new List<ModReference>(count);
         for (var i = 0; i < count; i++)
         {
-            if (!rules.TryGetValue("mod" + i, out var entry))
-                continue;
-            var colon = entry.IndexOf(':');
-            var workshopId = colon < 0 ? entry : entry[..colon];
-            if (workshopId.Length > 0 && workshopId.All(char.IsAsciiDigit))
-                mods.Add(new ModReference(workshopId, colon < 0 ? workshopId : entry[(colon + 1)..], i));
+            var idLength = data[pos + 4] & 0x0F; // after the mod's hash
+            var workshopId = new BigInteger(data.AsSpan(pos + 5, idLength), isUnsigned: true);
+            pos += 5 + idLength;
+            mods.Add(new ModReference(workshopId.ToString(), Encoding.UTF8.GetString(data, pos + 1, data[pos]), i));
+            pos += 1 + data[pos];
         }
         return mods;
     }
