@@ -34,6 +34,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             return;
         }
 
+        // The start's load and refresh would otherwise drop an inserted row, its selection and Error.
+        await _initialization;
+
         // An already listed row is only selected. Otherwise a row is inserted at the top of the
         // list and selected.
         var row = Servers.FirstOrDefault(s => s.Id == serverId);

@@ -95,9 +95,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
 
         if (initialize)
         {
-            // The task is discarded, but InitializeAsync catches every exception and reports it
-            // through Error and Status, so failures still reach the UI.
-            _ = InitializeAsync();
+            // InitializeAsync catches every exception and reports it through Error and Status, so
+            // failures still reach the UI; OpenDeepLinkAsync awaits the kept task.
+            _initialization = InitializeAsync();
         }
     }
 
@@ -131,6 +131,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     private readonly DayZWorkshopContentService _workshop;
     private readonly DiscordPresenceService? _discord;
     private readonly LauncherAccessPolicy _accessPolicy;
+    private readonly Task _initialization = Task.CompletedTask;
     private FeaturedCommunities _featuredCommunities = FeaturedCommunities.Default;
     private string _featuredCommunitiesSignature = string.Empty;
     private readonly bool _showcaseMode;

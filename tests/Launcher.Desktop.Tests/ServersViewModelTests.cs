@@ -251,6 +251,21 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
     }
 
     [AvaloniaFact]
+    public async Task DeepLinkAtStart_SelectsTheListedServer_AndSaysWhenTheIdIsUnknown()
+    {
+        using var vm = new ServersViewModel(_settings, null, LauncherAccessPolicy.BrowseOnlyFor("dayz"));
+        var synced = false;
+        vm.PropertyChanged += (_, _) => synced |= vm.Status.Contains("synced");
+        await vm.OpenDeepLinkAsync("dayzplatform://server/dz-eu-002");
+        await Until(() => synced, () => vm.Status); // the start's load and refresh have run
+
+        Assert.Equal("dz-eu-002", vm.SelectedServer?.Id);
+        Assert.Contains(vm.SelectedServer, vm.Servers);
+        await vm.OpenDeepLinkAsync("dayzplatform://server/dz-unknown");
+        Assert.Equal("Server not found for deep link", vm.Error);
+    }
+
+    [AvaloniaFact]
     public async Task Refresh_WhenTheApiIsDown_ListsServersFromTheSteamMaster()
     {
         using var dead = new TcpListener(IPAddress.Loopback, 0);
