@@ -7,7 +7,8 @@ internal static class Program
 {
     /// <summary>
     /// "--game dayz|arma3" chooses the game up front, which skips the picker of the combined build;
-    /// every other argument is kept for App, which takes the first one that is a deep link.
+    /// every other argument is kept for App, which takes the first one that is a deep link. Without
+    /// "--game", that link's scheme chooses the game (arma3platform: arma3, dayzplatform: dayz).
     /// </summary>
     [STAThread]
     public static int Main(string[] args)
@@ -23,6 +24,14 @@ internal static class Program
             {
                 startupArguments.Add(args[i]);
             }
+        }
+
+        var deepLink = startupArguments
+            .Select(arg => DeepLinkParser.TryNormalizeLaunchUri(arg, out var uri) ? uri : null)
+            .FirstOrDefault(uri => uri != null);
+        if (App.RequestedGame is null && deepLink is not null)
+        {
+            App.RequestedGame = deepLink.StartsWith("arma3platform:", StringComparison.Ordinal) ? "arma3" : "dayz";
         }
 
         if (App.RequestedGame is not null)
