@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Reflection;
 using Microsoft.Win32;
 
 namespace Launcher.Infrastructure;
@@ -12,7 +14,7 @@ public static class ProtocolRegistrar
     /// Windows: HKCU\Software\Classes\&lt;scheme&gt; with "URL Protocol" and a shell\open\command that
     /// passes the link as "%1". macOS: nothing (the app bundle declares its schemes). Elsewhere: an
     /// "&lt;scheme&gt;-handler.desktop" entry in the user's applications folder, rewritten only when
-    /// its content differs.
+    /// its content differs, made the scheme's default handler with "xdg-mime default".
     /// </summary>
     public static void EnsureRegistered(string scheme, string description)
     {
@@ -35,26 +37,35 @@ public static class ProtocolRegistrar
             else if (!OperatingSystem.IsMacOS())
             {
                 WriteDesktopEntry(scheme, description, executable);
+                Process.Start("xdg-mime", ["default", scheme + "-handler.desktop", "x-scheme-handler/" + scheme])?.Dispose();
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException
+            or System.ComponentModel.Win32Exception)
         {
         }
     }
 
-    private static void WriteDesktopEntry(string scheme, string description, string executable)
+    /// <summary>
+    /// Exec starts <paramref name="executable"/> with the link; when that is the dotnet host, the entry
+    /// assembly's path comes between them.
+    /// </summary>
+    internal static void WriteDesktopEntry(string scheme, string description, string executable)
     {
         // LocalApplicationData is $XDG_DATA_HOME, or ~/.local/share when it is unset.
         var folder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "applications");
         var path = Path.Combine(folder, scheme + "-handler.desktop");
+        var command = Path.GetFileNameWithoutExtension(executable) == "dotnet"
+            ? QuoteExecArgument(executable) + " " + QuoteExecArgument(Assembly.GetEntryAssembly()!.Location)
+            : QuoteExecArgument(executable);
         var content = string.Join('\n',
             "[Desktop Entry]",
             "Type=Application",
             "Name=TALDANO Launcher",
             "Comment=" + description,
-            $"Exec={QuoteExecArgument(executable)} %u",
+            $"Exec={command} %u",
             $"MimeType=x-scheme-handler/{scheme};",
             "NoDisplay=true",
             "Terminal=false",
@@ -68,10 +79,13 @@ public static class ProtocolRegistrar
         File.WriteAllText(path, content);
     }
 
-    // Desktop Entry quoting: '"', '`', '$' and '\' are backslash-escaped inside the quotes, and the
+    // Desktop Entry quoting, only for an argument with a reserved character (xdg-open splits Exec at
+    // spaces and keeps quotes): '"', '`', '$' and '\' are backslash-escaped inside the quotes, and the
     // key's string escaping then doubles every backslash.
     private static string QuoteExecArgument(string value) =>
-        "\"" + value
+        value.IndexOfAny(" \t\n\"'\\><~|&;$*?#()`".ToCharArray()) < 0
+            ? value
+            : "\"" + value
             .Replace("\\", "\\\\\\\\")
             .Replace("\"", "\\\\\"")
             .Replace("`", "\\\\`")

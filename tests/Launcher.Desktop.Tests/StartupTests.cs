@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Headless.XUnit;
 using Launcher.Core.Models;
 using Launcher.Desktop.ViewModels;
@@ -6,7 +7,10 @@ using Launcher.Infrastructure;
 
 namespace Launcher.Desktop.Tests;
 
-/// <summary>The start's ownership gate as App runs it: a Steam answer of "not owned" ends in browse-only access.</summary>
+/// <summary>
+/// The start as App runs it: a Steam answer of "not owned" ends in browse-only access; the deep-link scheme's handler
+/// entry starts this launcher.
+/// </summary>
 [Collection("SteamPath")]
 public class StartupTests
 {
@@ -40,5 +44,16 @@ public class StartupTests
         {
             Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", null);
         }
+    }
+
+    [Fact]
+    public void SchemeHandlerEntry_UnderTheDotnetHost_RunsTheEntryAssemblyWithTheLink()
+    {
+        var dotnet = Path.Combine(TestEnvironment.Root, "dotnet");
+        var data = Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!).FullName;
+        ProtocolRegistrar.WriteDesktopEntry("dayzplatform", "URL:DayZ Protocol", dotnet);
+
+        var entry = Path.Combine(data, "applications", "dayzplatform-handler.desktop");
+        Assert.Contains($"Exec={dotnet} {Assembly.GetEntryAssembly()!.Location} %u", File.ReadAllLines(entry));
     }
 }
