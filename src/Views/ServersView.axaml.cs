@@ -9,8 +9,9 @@ namespace Launcher.Desktop.Views;
 
 /// <summary>
 /// The Find servers page. When the selected server of its <see cref="ServersViewModel"/> changes to
-/// another row, it starts the readiness/history refresh, the DayZ version check and the intelligence
-/// load; the tasks are not awaited because each reports its own errors through the view model.
+/// another row, it starts the intelligence load and the readiness/history refresh, then the DayZ version
+/// check, which adds its row to the readiness result and so runs after it; each reports its own errors
+/// through the view model.
 /// </summary>
 public partial class ServersView : UserControl
 {
@@ -57,7 +58,7 @@ public partial class ServersView : UserControl
 
         // Rebuilding the list clears the selection and selects the same row again at once; the loads wait for the
         // dispatcher, so such a pair ends on the row already shown and reloads nothing.
-        Dispatcher.UIThread.Post(() =>
+        Dispatcher.UIThread.Post(async () =>
         {
             if (ReferenceEquals(viewModel.SelectedServer, _shownServer))
             {
@@ -65,9 +66,9 @@ public partial class ServersView : UserControl
             }
 
             _shownServer = viewModel.SelectedServer;
-            _ = viewModel.RefreshSelectionExperienceAsync();
-            _ = viewModel.RefreshDayZUpdateGateAsync();
             _ = viewModel.RefreshServerIntelligenceAsync();
+            await viewModel.RefreshSelectionExperienceAsync();
+            await viewModel.RefreshDayZUpdateGateAsync();
         });
     }
 }
