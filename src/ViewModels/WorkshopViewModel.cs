@@ -50,7 +50,7 @@ public partial class WorkshopViewModel : ViewModelBase, IDisposable
 
     [ObservableProperty] private string _cleanupSummary = string.Empty;
 
-    /// <summary>True after Prepare cleanup found mods to remove; Confirm remove then deletes exactly those.</summary>
+    /// <summary>True after Prepare cleanup found mods to remove; Confirm remove then deletes those still ticked.</summary>
     [ObservableProperty] private bool _canConfirmRemove;
 
     /// <summary>The row highlighted in the list. Cleanup acts on the ticked rows (IsSelected), not on this.</summary>
@@ -221,11 +221,11 @@ public partial class WorkshopViewModel : ViewModelBase, IDisposable
               string.Join(", ", rows.Select(row => row.Name)) + ".";
     }
 
-    /// <summary>Deletes the mods listed by Prepare cleanup through the Workshop service, then scans again.</summary>
+    /// <summary>Deletes the mods listed by Prepare cleanup that are still ticked, through the Workshop service, then scans again.</summary>
     [RelayCommand]
     private async Task ConfirmRemoveAsync(CancellationToken ct)
     {
-        var ids = _cleanupIds;
+        var ids = _cleanupIds.Where(id => InstalledMods.Any(row => row.IsSelected && row.WorkshopId == id)).ToList();
         if (ids.Count == 0)
         {
             return;

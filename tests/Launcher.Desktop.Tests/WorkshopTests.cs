@@ -119,23 +119,25 @@ public class WorkshopTests
     }
 
     [AvaloniaFact]
-    public async Task ConfirmRemoveDeletesThePreparedModsFromTheSteamFolder()
+    public async Task ConfirmRemoveDeletesThePreparedModsStillTickedFromTheSteamFolder()
     {
         UseSteamCopy();
         using var servers = new ServersViewModel(initialize: false);
         using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
         await page.ScanCommand.ExecuteAsync(null);
         var before = page.InstalledModCount;
-        var removed = page.InstalledMods[0];
-        removed.IsSelected = true;
+        var (removed, kept) = (page.InstalledMods[0], page.InstalledMods[1]);
+        removed.IsSelected = kept.IsSelected = true;
 
         page.PrepareCleanupCommand.Execute(null);
         Assert.True(page.CanConfirmRemove);
         Assert.Contains(removed.Name, page.CleanupSummary);
+        kept.IsSelected = false;
         await page.ConfirmRemoveCommand.ExecuteAsync(null);
 
         Assert.Null(page.ErrorText);
         Assert.False(Directory.Exists(removed.Hint));
+        Assert.True(Directory.Exists(kept.Hint));
         Assert.Equal(before - 1, page.InstalledModCount);
         Assert.DoesNotContain(page.InstalledMods, row => row.WorkshopId == removed.WorkshopId);
     }
