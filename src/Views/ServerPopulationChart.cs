@@ -9,8 +9,9 @@ namespace Launcher.Desktop.Views;
 /// A small line chart of player counts: four evenly spaced horizontal grid lines (top to bottom)
 /// in <see cref="GridStroke"/>, and the points as one polyline in <see cref="Stroke"/>. Time runs
 /// left to right from the first to the last point; players run from 0 at the bottom to the
-/// highest count (at least 1) at the top. A single point draws a flat line across; no points draw
-/// the grid only. Setting any of the three properties redraws the chart.
+/// highest count or <see cref="Capacity"/>, whichever is larger (at least 1), at the top. A single
+/// point draws a flat line across; no points draw the grid only. Setting any of the properties
+/// redraws the chart.
 /// </summary>
 public sealed class ServerPopulationChart : Control
 {
@@ -23,11 +24,14 @@ public sealed class ServerPopulationChart : Control
     public static readonly StyledProperty<IBrush?> GridStrokeProperty =
         AvaloniaProperty.Register<ServerPopulationChart, IBrush?>(nameof(GridStroke));
 
+    public static readonly StyledProperty<int> CapacityProperty =
+        AvaloniaProperty.Register<ServerPopulationChart, int>(nameof(Capacity));
+
     private const int GridLineCount = 4;
 
     static ServerPopulationChart()
     {
-        AffectsRender<ServerPopulationChart>(PointsProperty, StrokeProperty, GridStrokeProperty);
+        AffectsRender<ServerPopulationChart>(PointsProperty, StrokeProperty, GridStrokeProperty, CapacityProperty);
     }
 
     public IReadOnlyList<ServerHistoryPoint>? Points
@@ -46,6 +50,13 @@ public sealed class ServerPopulationChart : Control
     {
         get => GetValue(GridStrokeProperty);
         set => SetValue(GridStrokeProperty, value);
+    }
+
+    /// <summary>The server's player slots, the lowest top of the scale; 0 (the default) scales to the points alone.</summary>
+    public int Capacity
+    {
+        get => GetValue(CapacityProperty);
+        set => SetValue(CapacityProperty, value);
     }
 
     public override void Render(DrawingContext context)
@@ -75,7 +86,7 @@ public sealed class ServerPopulationChart : Control
 
         var first = points[0].At;
         var spanTicks = (double)(points[^1].At - first).Ticks;
-        var maxPlayers = Math.Max(1, points.Max(point => point.Players));
+        var maxPlayers = Math.Max(1, Math.Max(Capacity, points.Max(point => point.Players)));
         double ScaleY(int players) => height - height * players / maxPlayers;
 
         List<Point> line = points.Count == 1 || spanTicks <= 0
