@@ -12,17 +12,17 @@ public static class Arma3LocalLaunchSecrets
 
     /// <summary>
     /// Stores <paramref name="password"/> for the server. Throws <see cref="ArgumentException"/>
-    /// for an empty one, one longer than 128 characters, or one with control characters or a
-    /// double quote, which the game's command line cannot carry.
+    /// with a sentence for the user for an empty one, one longer than 128 characters, or one with
+    /// control characters or a double quote, which the game's command line cannot carry.
     /// </summary>
     public static void SetServerPassword(string serverId, string password)
     {
         if (string.IsNullOrWhiteSpace(password))
-            throw new ArgumentException("Enter the server password.", nameof(password));
+            throw new ArgumentException("Enter the server password.");
         if (password.Length > 128)
-            throw new ArgumentException("The server password is too long (at most 128 characters).", nameof(password));
+            throw new ArgumentException("The server password is too long (at most 128 characters).");
         if (password.Any(c => char.IsControl(c) || c == '"'))
-            throw new ArgumentException("The server password cannot contain quotes or control characters.", nameof(password));
+            throw new ArgumentException("The server password cannot contain quotes or control characters.");
         _passwords[serverId] = password;
     }
 
