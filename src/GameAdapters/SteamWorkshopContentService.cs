@@ -53,8 +53,8 @@ public abstract partial class SteamWorkshopContentService : IWorkshopContentServ
         Task.Run(() => BuildPlan(mods, ResolveLibrary(), ct), ct);
 
     /// <summary>
-    /// Downloads the mods that are missing or outdated through Steamworks in load order, reporting the
-    /// percentage over all of them, and returns every mod's folder in load order. Throws
+    /// Downloads the mods that are missing or outdated through Steamworks in load order, reporting the percentage
+    /// over all of them (with a message only as each download starts), and returns every mod's folder in load order. Throws
     /// <see cref="InvalidOperationException"/> when a mod is unsupported, when a mod to download is unknown to
     /// Steam, when Steam does not confirm ownership of the game (only checked when something must be downloaded),
     /// or when the required game executable is missing.
@@ -101,8 +101,9 @@ public abstract partial class SteamWorkshopContentService : IWorkshopContentServ
             {
                 var done = i;
                 var message = $"Downloading {pending[i].Name} ({i + 1}/{pending.Count})…";
+                progress?.Report(new WorkshopDownloadProgress(done * 100.0 / pending.Count, message));
                 await SteamUGC.DownloadAsync(SteamLibrary.SteamPath, _appId, ulong.Parse(pending[i].WorkshopId), library,
-                    fraction => progress?.Report(new WorkshopDownloadProgress((done + fraction) * 100 / pending.Count, message)),
+                    fraction => progress?.Report(new WorkshopDownloadProgress((done + fraction) * 100 / pending.Count, "")),
                     ct);
             }
 

@@ -107,13 +107,14 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             catch (Exception ex) { _logger.Warn("Could not load server mods for Workshop usage history: " + ex.Message); }
 
             // Progress<T> posts each report to the context it was created on, so these property
-            // updates run there. A report with no percent keeps the last percent shown.
+            // updates run there. A report with no percent keeps the last percent shown, one with no
+            // message the last message.
             var progress = new Progress<WorkshopDownloadProgress>(p =>
             {
                 if (p.Percent is { } pct) WorkshopPercent = pct;
-                WorkshopStatus = p.Message;
                 if (!string.IsNullOrWhiteSpace(p.Message))
                 {
+                    WorkshopStatus = p.Message;
                     PushWorkshopLog(p.Message);
                 }
             });

@@ -179,7 +179,7 @@ public partial class WorkshopViewModel : ViewModelBase, IDisposable
         ActivityText = "Preparing downloads…";
         var progress = new Progress<WorkshopDownloadProgress>(update =>
         {
-            ActivityText = update.Message;
+            ActivityText = update.Message is "" ? ActivityText : update.Message;
             ActivityProgress = update.Percent ?? ActivityProgress;
         });
         await RunBusyAsync(async () =>

@@ -108,7 +108,7 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
         Assert.Equal("Launching " + name, vm.Status);
         Assert.Contains(percents, p => p is > 0 and < 100);
         Assert.Equal(100, vm.WorkshopPercent);
-        Assert.Contains(vm.WorkshopLog, line => line == "Downloading VPPAdminTools (2/2)…");
+        Assert.Single(vm.WorkshopLog, line => line == "Downloading VPPAdminTools (2/2)…");
         Assert.All(mods, mod => Assert.True(Directory.Exists(Content(mod))));
         Assert.Equal(["-connect=127.0.0.1", "-port=2392", "-name=Survivor", "-mod=" + string.Join(';', mods.Select(Content))],
             (await LaunchArgsAsync(Log("DayZ")))[..4]);

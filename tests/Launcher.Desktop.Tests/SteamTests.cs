@@ -133,7 +133,7 @@ public sealed class SteamTests : IDisposable
         Assert.Equal(100, progress.Reports[^1].Percent);
         Assert.Equal(progress.Reports.OrderBy(r => r.Percent).Select(r => r.Percent), progress.Reports.Select(r => r.Percent));
         Assert.Equal(["Downloading COT (1/3)…", "Downloading BBP (2/3)…", "Downloading Dabs (3/3)…"],
-            progress.Reports.Select(r => r.Message).Distinct());
+            progress.Reports.Select(r => r.Message).Where(message => message != ""));
         var listed = await workshop.ListInstalledAsync(Ct);
         Assert.Contains(listed, mod => mod.WorkshopId == Bbp && mod.Name == "BaseBuildingPlus" && mod.SizeBytes > 0);
 
