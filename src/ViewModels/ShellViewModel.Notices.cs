@@ -15,6 +15,7 @@ namespace Launcher.Desktop.ViewModels;
 /// </summary>
 public partial class ShellViewModel
 {
+    private readonly FileDiagnosticLogger _logger = new();
     private string? _announcementId;
     private LauncherUpdateDto? _update;
     private Uri? _updatePackageUrl;
@@ -54,9 +55,10 @@ public partial class ShellViewModel
             if (await Servers.ApiClient.GetConfigAsync(ct) is { } config)
                 ApplyConfig(config);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // Offline or an older platform: the launcher simply shows no notices and offers no update.
+            _logger.Warn("Could not read the launcher configuration: " + ex.Message);
         }
     }
 
