@@ -10,10 +10,10 @@ api_port=5080
 master_port=27011
 
 dotnet build -v q -nologo src/Launcher.Desktop.csproj -o "$run/app" >/dev/null
+rm -rf "$run/steam" && cp -a stubs/steam "$run/steam"
 if ! (exec 3<>"/dev/tcp/127.0.0.1/$api_port") 2>/dev/null; then
   dotnet build -v q -nologo stubs/PlatformApi -o "$run/PlatformApi" >/dev/null
   dotnet build -v q -nologo stubs/GameServers -o "$run/GameServers" >/dev/null
-  rm -rf "$run/steam" && cp -a stubs/steam "$run/steam"
   dotnet "$run/PlatformApi/PlatformApi.dll" --urls "http://127.0.0.1:$api_port" >"$run/platform-api.log" 2>&1 &
   dotnet "$run/GameServers/GameServers.dll" --master-port "$master_port" >"$run/game-servers.log" 2>&1 &
   trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
