@@ -5,8 +5,8 @@ namespace Launcher.GameAdapters;
 
 /// <summary>
 /// The local Steam installation: its folder, its library folders (steamapps/libraryfolders.vdf) and the app and
-/// Workshop manifests in them, read with ValveKeyValue. A relative library path (the stand-in in stubs/steam writes
-/// ".") is resolved against <see cref="SteamPath"/>, because Steam itself only writes absolute paths.
+/// Workshop manifests in them, read with ValveKeyValue. A relative library path (such as ".") is resolved against
+/// <see cref="SteamPath"/>; Steam itself writes absolute paths.
 /// </summary>
 public static class SteamLibrary
 {

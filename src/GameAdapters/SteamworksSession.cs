@@ -4,7 +4,7 @@ namespace Launcher.GameAdapters;
 
 /// <summary>
 /// The Steam client connection for one game. The ownership answer comes from Steam only; the
-/// Steamworks stand-in answers "not owned" unless test code says otherwise.
+/// game's installation in the Steam folder does not count as ownership.
 /// </summary>
 public abstract class SteamworksSession(uint appId, string gameName) : IDisposable
 {
