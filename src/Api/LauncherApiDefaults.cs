@@ -3,8 +3,8 @@ namespace Launcher.Api;
 /// <summary>Where the launcher finds the platform's web API.</summary>
 public static class LauncherApiDefaults
 {
-    /// <summary>The platform's own host, used when LAUNCHER_API_URL is not set.</summary>
-    private const string DefaultBaseUrl = "https://api.taldano.app/";
+    /// <summary>A placeholder for the platform's host, used when LAUNCHER_API_URL is not set.</summary>
+    private const string DefaultBaseUrl = "https://api.example.com/";
 
     /// <summary>
     /// Returns LAUNCHER_API_URL when it is set and not blank, else <see cref="DefaultBaseUrl"/>. The result always

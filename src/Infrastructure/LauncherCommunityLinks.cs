@@ -6,8 +6,8 @@ namespace Launcher.Infrastructure;
 public static class LauncherCommunityLinks
 {
     public const string DiscordInviteUrl = "https://discord.gg/exampleinvite";
-    public const string PrivacyPolicyUrl = "https://taldano.app/privacy";
-    public const string HelpWebsiteUrl = "https://taldano.app/help";
+    public const string PrivacyPolicyUrl = "https://example.com/privacy";
+    public const string HelpWebsiteUrl = "https://example.com/help";
 
     /// <summary>
     /// Opens an http or https link in the default browser: shell execute on Windows, "open" on macOS,

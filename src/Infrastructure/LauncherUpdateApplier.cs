@@ -5,7 +5,7 @@ public static class LauncherUpdateApplier
 {
     /// <summary>The launcher's own update folder inside the system temp folder.</summary>
     public static string UpdateDirectory { get; } =
-        Path.Combine(Path.GetTempPath(), "taldano-launcher-updates");
+        Path.Combine(Path.GetTempPath(), LauncherProductProfile.Current.ProductName + " updates");
 
     /// <summary>
     /// Deletes files and folders in <see cref="UpdateDirectory"/> last written longer than

@@ -1,10 +1,10 @@
 // A stand-in for the platform's web API (the host behind LAUNCHER_API_URL), used for local runs and tests of the
-// TALDANO Launcher. It serves the routes that Launcher.Api.PlatformApiClient calls from the JSON files in data/
+// launcher. It serves the routes that Launcher.Api.PlatformApiClient calls from the JSON files in data/
 // beside it (servers, stored population samples, launcher config with its announcement, status notice and newest
 // launcher version) and computes every answer from them and the clock: catalogue pages, launch manifests that
 // expire five minutes after they are issued, history and intelligence windows, trends and refresh results. For the
-// version the config names it serves a small update package at updates/taldano-launcher-<version>.sh: a shell script,
-// generated per request, that records "installed <version> at <date>" in taldano-launcher-<version>.installed next
+// version the config names it serves a small update package at updates/launcher-<version>.sh: a shell script,
+// generated per request, that records "installed <version> at <date>" in launcher-<version>.installed next
 // to itself. It listens where --urls or ASPNETCORE_URLS says, else on http://127.0.0.1:5080.
 using System.Text;
 using System.Text.Json;
@@ -84,16 +84,16 @@ string Trend(List<Sample> day, DateTimeOffset now)
 app.MapGet("/config", () => config);
 
 // Only the version the config names has a package; the script is written for that version at request time.
-app.MapGet("/updates/taldano-launcher-{version}.sh", (string version) =>
+app.MapGet("/updates/launcher-{version}.sh", (string version) =>
 {
     var offered = config.TryGetProperty("launcherUpdate", out var update) && update.TryGetProperty("version", out var v)
         ? v.GetString() : null;
     if (offered is null || version != offered || !Version.TryParse(version, out _)) return Results.NotFound();
     var script = $"""
         #!/bin/sh
-        # TALDANO Launcher {version} update package, served by the platform stand-in at {DateTimeOffset.UtcNow:u}.
-        # Installing only records itself in taldano-launcher-{version}.installed next to this script.
-        printf 'installed %s at %s\n' '{version}' "$(date -u '+%Y-%m-%d %H:%M:%SZ')" >> "$(dirname "$0")/taldano-launcher-{version}.installed"
+        # Launcher {version} update package, served by the platform stand-in at {DateTimeOffset.UtcNow:u}.
+        # Installing only records itself in launcher-{version}.installed next to this script.
+        printf 'installed %s at %s\n' '{version}' "$(date -u '+%Y-%m-%d %H:%M:%SZ')" >> "$(dirname "$0")/launcher-{version}.installed"
 
         """;
     return Results.Bytes(Encoding.UTF8.GetBytes(script), "application/octet-stream");

@@ -63,7 +63,7 @@ public class InfrastructureTests
             Assert.True(LauncherProductProfile.HasRuntimeGameSelection);
             Assert.Equal("arma3", LauncherProductProfile.Current.GameId);
             Assert.Equal("arma3platform", LauncherProductProfile.Current.ProtocolScheme);
-            Assert.Equal("TALDANO Launcher — Arma 3", LauncherProductProfile.ProcessTitle);
+            Assert.Equal(LauncherProductProfile.Current.ProductName + " — Arma 3", LauncherProductProfile.ProcessTitle);
             Assert.Throws<ArgumentException>(() => LauncherProductProfile.SelectRuntimeGame("minecraft"));
             Assert.Equal("arma3", LauncherProductProfile.Current.GameId);
         }
@@ -105,7 +105,7 @@ public class InfrastructureTests
     [Fact]
     public async Task SingleInstance_SecondInstanceForwardsItsDeepLinkToThePrimary()
     {
-        var applicationId = "taldano-test-" + Guid.NewGuid().ToString("N")[..8];
+        var applicationId = LauncherProductProfile.Current.ApplicationId + "-" + Guid.NewGuid().ToString("N")[..8];
         using var primary = new SingleInstanceCoordinator(applicationId);
         var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         primary.StartListening(link => received.TrySetResult(link));

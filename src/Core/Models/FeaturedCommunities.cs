@@ -10,9 +10,9 @@ public sealed record FeaturedCommunityDefinition(string Name, string GameId, str
 
 /// <summary>
 /// Communities whose servers are listed first. A pattern is matched against the server name
-/// ignoring case: without '*' it matches when the name contains it ("Taldano" matches
-/// "EU Taldano #2"); with '*' it must match the whole name, each '*' standing for any run of
-/// characters ("Taldano*" matches "Taldano PvE" but not "EU Taldano").
+/// ignoring case: without '*' it matches when the name contains it ("Rearmed" matches
+/// "EU Rearmed #2"); with '*' it must match the whole name, each '*' standing for any run of
+/// characters ("Rearmed*" matches "Rearmed PvE" but not "EU Rearmed").
 /// </summary>
 public sealed class FeaturedCommunities
 {

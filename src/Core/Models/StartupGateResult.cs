@@ -26,7 +26,7 @@ public sealed class StartupGateResult
         new(
             false,
             $"{gameDisplayName} ownership could not be verified",
-            $"TALDANO Launcher could not confirm that the signed-in Steam account owns {gameDisplayName}. "
+            $"The launcher could not confirm that the signed-in Steam account owns {gameDisplayName}. "
                 + "Make sure Steam is running and you are signed in, then restart the launcher. You can still browse servers."
                 + (string.IsNullOrWhiteSpace(error) ? "" : $"\n\nDetails: {error.Trim()}"));
 
