@@ -63,7 +63,7 @@ public static class ProtocolRegistrar
         var content = string.Join('\n',
             "[Desktop Entry]",
             "Type=Application",
-            "Name=TALDANO Launcher",
+            "Name=" + LauncherProductProfile.Current.ProductName,
             "Comment=" + description,
             $"Exec={command} %u",
             $"MimeType=x-scheme-handler/{scheme};",

@@ -230,6 +230,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
                 else
                     row.SetPing(null);
                 await RefreshSelectionExperienceAsync();
+                await RefreshDayZUpdateGateAsync();
 
                 // After an id change the list is rebuilt and the row is selected again by its new
                 // id. Selection becomes null if the rebuilt list has no such row.
