@@ -37,7 +37,9 @@ public static class ProtocolRegistrar
             else if (!OperatingSystem.IsMacOS())
             {
                 WriteDesktopEntry(scheme, description, executable);
-                Process.Start("xdg-mime", ["default", scheme + "-handler.desktop", "x-scheme-handler/" + scheme])?.Dispose();
+                // Waited for, because two registrations at once would each rewrite the same mimeapps.list.
+                using var mime = Process.Start("xdg-mime", ["default", scheme + "-handler.desktop", "x-scheme-handler/" + scheme]);
+                mime?.WaitForExit();
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException
