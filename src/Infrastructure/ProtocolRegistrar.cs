@@ -52,7 +52,7 @@ public static class ProtocolRegistrar
     /// Exec starts <paramref name="executable"/> with the link; when that is the dotnet host, the entry
     /// assembly's path comes between them.
     /// </summary>
-    internal static void WriteDesktopEntry(string scheme, string description, string executable)
+    private static void WriteDesktopEntry(string scheme, string description, string executable)
     {
         // LocalApplicationData is $XDG_DATA_HOME, or ~/.local/share when it is unset.
         var folder = Path.Combine(

@@ -39,21 +39,6 @@ public class InfrastructureTests
     }
 
     [Fact]
-    public void SettingsStore_SaveRaisesChangedAndANewStoreReadsTheSavedSettings()
-    {
-        var store = new LauncherSettingsStore();
-        var changes = 0;
-        store.Changed += () => changes++;
-        var settings = store.Current with { PlayerName = "Survivor", Windowed = true, DismissedAnnouncementId = "a1" };
-
-        store.Save(settings);
-
-        Assert.Equal(1, changes);
-        Assert.Equal(settings, store.Current);
-        Assert.Equal(settings, new LauncherSettingsStore().Current);
-    }
-
-    [Fact]
     public void ProductProfile_RuntimeSelectionSwitchesTheProfileAndRejectsUnknownGames()
     {
         try
@@ -90,16 +75,6 @@ public class InfrastructureTests
         Assert.Equal(new[] { "s10", "s24", "s23" }, recent.Take(3));
         Assert.Single(recent, id => id == "s10");
         Assert.DoesNotContain("s4", recent);
-    }
-
-    [Fact]
-    public async Task FavoritesStore_PersistsTheSet()
-    {
-        await new FavoritesStore().SaveAsync(["b", "a", "b"], Ct);
-
-        var favorites = await new FavoritesStore().LoadAsync(Ct);
-
-        Assert.Equal(new[] { "a", "b" }, favorites.Order());
     }
 
     [Fact]

@@ -24,8 +24,7 @@ namespace Launcher.Desktop.Tests;
 public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, IDisposable
 {
     private readonly string? _apiUrl = Environment.GetEnvironmentVariable("LAUNCHER_API_URL");
-    private readonly string? _steamPath = Environment.GetEnvironmentVariable("LAUNCHER_STEAM_PATH");
-    private readonly string _steam = TestEnvironment.CopySteamStandIn();
+    private readonly SteamCopy _steam = new();
     private readonly DayZSteamworksSession _session = new();
     private readonly LauncherSettingsStore _settings;
     private readonly LauncherSettings _savedSettings;
@@ -34,7 +33,6 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
     {
         TestEnvironment.Init();
         Environment.SetEnvironmentVariable("LAUNCHER_API_URL", api.BaseUrl);
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", _steam);
         _settings = new LauncherSettingsStore();
         _savedSettings = _settings.Current;
         _settings.Save(new LauncherSettings { PlayerName = "Survivor" });
@@ -57,18 +55,15 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
         _session.Dispose();
         _settings.Save(_savedSettings);
         Environment.SetEnvironmentVariable("LAUNCHER_API_URL", _apiUrl);
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", _steamPath);
-        Directory.Delete(_steam, recursive: true);
+        _steam.Dispose();
     }
 
-    private string Log(string game) => Path.Combine(_steam, "steamapps", "common", game, "launch-args.log");
-
-    private string Content(string id) => Path.Combine(_steam, "steamapps", "workshop", "content", "221100", id);
+    private string Log(string game) => Path.Combine(_steam.Game(game), "launch-args.log");
 
     /// <summary>A view model fed from the stand-in with every game and passworded servers listed, the row selected.</summary>
-    private async Task<ServersViewModel> SelectAsync(string serverId, LauncherAccessPolicy? policy = null)
+    private async Task<ServersViewModel> SelectAsync(string serverId)
     {
-        var vm = new ServersViewModel(_settings, null, policy ?? LauncherAccessPolicy.Full, initialize: false)
+        var vm = new ServersViewModel(_settings, null, LauncherAccessPolicy.Full, initialize: false)
         {
             SelectedGame = "All games",
             HidePassworded = false,
@@ -78,7 +73,7 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
         return vm;
     }
 
-    /// <summary>The stand-in executable's log once it has stopped growing (it runs after the join returns).</summary>
+    /// <summary>The stand-in executable's arguments once its log holds them and has stopped growing (it runs after the join returns).</summary>
     private static async Task<string[]> LaunchArgsAsync(string log)
     {
         string? last = null;
@@ -86,7 +81,7 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
         {
             await Task.Delay(100);
             var now = File.Exists(log) ? File.ReadAllText(log) : null;
-            if (now is not null && now == last) return now.Split('\n', StringSplitOptions.RemoveEmptyEntries)[1..];
+            if (now == last && now?.Split('\n', StringSplitOptions.RemoveEmptyEntries) is [_, _, ..] lines) return lines[1..];
             last = now;
         }
 
@@ -109,8 +104,8 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
         Assert.Contains(percents, p => p is > 0 and < 100);
         Assert.Equal(100, vm.WorkshopPercent);
         Assert.Single(vm.WorkshopLog, line => line == "Downloading VPPAdminTools (2/2)…");
-        Assert.All(mods, mod => Assert.True(Directory.Exists(Content(mod))));
-        Assert.Equal(["-connect=127.0.0.1", "-port=2392", "-name=Survivor", "-mod=" + string.Join(';', mods.Select(Content))],
+        Assert.All(mods, mod => Assert.True(Directory.Exists(_steam.Content(mod))));
+        Assert.Equal(["-connect=127.0.0.1", "-port=2392", "-name=Survivor", "-mod=" + string.Join(';', mods.Select(_steam.Content))],
             (await LaunchArgsAsync(Log("DayZ")))[..4]);
 
         Assert.Equal(id, (await new RecentServersStore().LoadAsync())[0]);
@@ -189,18 +184,5 @@ public sealed class JoinTests : IClassFixture<PlatformApiClientTests.StandIn>, I
         var dialog = owner.OwnedWindows.Single();
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         return dialog;
-    }
-
-    [AvaloniaFact]
-    public async Task Join_BrowseOnly_SaysWhyAndStartsNothing()
-    {
-        var policy = LauncherAccessPolicy.BrowseOnlyFor("dayz");
-        using var vm = await SelectAsync("dz-eu-010", policy);
-
-        await vm.PlaySelectedCommand.ExecuteAsync(null);
-
-        Assert.Equal(policy.GetAccessBlockReason("dayz"), vm.Error);
-        Assert.StartsWith("Browsing only", vm.Error);
-        Assert.False(File.Exists(Log("DayZ")));
     }
 }

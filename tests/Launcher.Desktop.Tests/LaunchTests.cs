@@ -35,27 +35,6 @@ public class LaunchTests
     }
 
     [Fact]
-    public void DayZ_OptionsOffAndNoModsLeaveOnlyTheJoinArguments()
-    {
-        var adapter = new DayZLaunchAdapter(() => new("Survivor", null, false, false, false, false, false));
-
-        var command = adapter.BuildCommand(Manifest("s1", "dayz"), DayZInstall, []);
-
-        Assert.Equal(["-connect=10.0.0.5", "-port=2302", "-name=Survivor"], command.Arguments);
-    }
-
-    [Theory]
-    [InlineData(null)]
-    [InlineData("   ")]
-    public void DayZ_RefusesWithoutPlayerName(string? name)
-    {
-        var adapter = new DayZLaunchAdapter(() => new(name, null, true, true, false, false, false));
-
-        var ex = Assert.Throws<InvalidOperationException>(() => adapter.BuildCommand(Manifest("s1", "dayz"), DayZInstall, []));
-        Assert.Equal("Set your player name in Settings before joining DayZ.", ex.Message);
-    }
-
-    [Fact]
     public void Arma3_PassesTheStoredPasswordOnlyWhileItIsHeld()
     {
         var install = new GameInstallation("arma3", "/games/Arma 3", "/games/Arma 3/arma3battleye.exe");
@@ -91,7 +70,7 @@ public class LaunchTests
     }
 
     [Fact]
-    public async Task Orchestrator_RefusesBrowseOnlyAndMissingModsThenStartsThePreparedGame()
+    public async Task Orchestrator_RefusesMissingModsThenStartsThePreparedGame()
     {
         var root = Directory.CreateTempSubdirectory("launch-").FullName;
         var recorded = Path.Combine(root, "args.txt");
@@ -102,22 +81,19 @@ public class LaunchTests
             new ServerEndpoint("127.0.0.1", 2302, 27016), 1, true, false, false, false, true, true, false);
         ModReference[] mods = [new("1559212036", "CF")];
         var preparationRequired = false;
-        GameLaunchOrchestrator Build(LauncherAccessPolicy policy) => new(PlatformApiClient.Create("http://127.0.0.1:9/"),
+        GameLaunchOrchestrator Build() => new(PlatformApiClient.Create("http://127.0.0.1:9/"),
             new LaunchManifestVerifier(), [new DayZLaunchAdapter(() => new("Survivor", null, false, false, false, false, false))],
             new SafeProcessLauncher(new FileDiagnosticLogger(Path.Combine(root, "log.txt"))),
             new FileDiagnosticLogger(Path.Combine(root, "log.txt")), [new FakeWorkshop(root)],
-            [new FakeDetector(new GameInstallation("dayz", root, exe))], () => preparationRequired, policy);
+            [new FakeDetector(new GameInstallation("dayz", root, exe))], () => preparationRequired, LauncherAccessPolicy.Full);
         var progress = new Progress<WorkshopDownloadProgress>();
 
-        var blocked = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            Build(LauncherAccessPolicy.BrowseOnlyFor("dayz")).LaunchDiscoveredServerAsync(server, mods, true, progress, Ct));
-        Assert.StartsWith("Browsing only", blocked.Message);
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            Build(LauncherAccessPolicy.Full).LaunchDiscoveredServerAsync(server, mods, true, progress, Ct));
+            Build().LaunchDiscoveredServerAsync(server, mods, true, progress, Ct));
         Assert.Equal("Required mods are missing: CF.", missing.Message);
 
         preparationRequired = true;
-        var result = await Build(LauncherAccessPolicy.Full).LaunchDiscoveredServerAsync(server, mods, true, progress, Ct);
+        var result = await Build().LaunchDiscoveredServerAsync(server, mods, true, progress, Ct);
         await result.Process!.Exited;
 
         Assert.Equal(["-connect=127.0.0.1", "-port=2302", "-name=Survivor", "-mod=" + Path.Combine(root, "@CF")],

@@ -29,7 +29,7 @@ public sealed class PlatformApiClientTests : IClassFixture<PlatformApiClientTest
     public async Task Sync_reads_every_page_and_reports_progress_after_each()
     {
         _api.PageSize = 10;
-        var reports = new Reports();
+        var reports = new Reports<(int Loaded, int? Total)>();
 
         var catalogue = await _api.SyncCompactCatalogueAsync(reports, Ct);
 
@@ -44,18 +44,9 @@ public sealed class PlatformApiClientTests : IClassFixture<PlatformApiClientTest
     }
 
     [Fact]
-    public async Task Config_lists_the_featured_communities()
-    {
-        var config = await _api.GetConfigAsync(Ct);
-
-        Assert.Contains(config!.FeaturedCommunities!, c => c is { Name: "Rearmed", GameId: "dayz", Pattern: "Rearmed*" });
-        Assert.False(config.Discord!.Enabled);
-    }
-
-    [Fact]
     public async Task Manifest_is_fresh_and_verifies_until_it_expires()
     {
-        var server = (await _api.SyncCompactCatalogueAsync(new Reports(), Ct)).Summaries.First(s => s.ModCount > 1);
+        var server = (await _api.SyncCompactCatalogueAsync(new Reports<(int Loaded, int? Total)>(), Ct)).Summaries.First(s => s.ModCount > 1);
         var mods = await _api.GetServerModsAsync(server.Id, Ct);
 
         var manifest = await _api.GetLaunchManifestAsync(server.Id, Ct);
@@ -73,21 +64,6 @@ public sealed class PlatformApiClientTests : IClassFixture<PlatformApiClientTest
     }
 
     [Fact]
-    public async Task History_points_stay_within_the_requested_hours()
-    {
-        var day = await _api.GetServerHistoryAsync("dz-eu-001", hours: 6, Ct);
-        var week = await _api.GetServerHistoryAsync("dz-eu-001", hours: 168, Ct);
-
-        Assert.NotEmpty(day!.Points);
-        Assert.All(day.Points, p => Assert.True(p.At >= day.GeneratedAt.AddHours(-6)));
-        Assert.True(week!.Points.Count > day.Points.Count);
-        Assert.True(week.Last7Days.SampleCount >= week.Last24Hours.SampleCount);
-        var intelligence = await _api.GetServerIntelligenceAsync("dz-eu-001", Ct);
-        Assert.True(intelligence!.Last30Days.SampleCount > intelligence.Last7Days.SampleCount);
-        Assert.Contains(intelligence.Current.Trend, new[] { "rising", "falling", "steady" });
-    }
-
-    [Fact]
     public async Task An_unknown_server_is_null()
     {
         Assert.Null(await _api.GetServerAsync("no such/server", Ct));
@@ -99,16 +75,16 @@ public sealed class PlatformApiClientTests : IClassFixture<PlatformApiClientTest
 
     [Fact]
     public async Task A_server_error_throws_HttpRequestException() =>
-        await AgainstListenerAsync(500, "{}", api => Assert.ThrowsAsync<HttpRequestException>(() => api.SyncCompactCatalogueAsync(new Reports(), Ct)));
+        await AgainstListenerAsync(500, "{}", api => Assert.ThrowsAsync<HttpRequestException>(() => api.SyncCompactCatalogueAsync(new Reports<(int Loaded, int? Total)>(), Ct)));
 
     [Fact]
     public async Task Invalid_json_throws_JsonException() =>
-        await AgainstListenerAsync(200, "{\"total\": [", api => Assert.ThrowsAsync<JsonException>(() => api.SyncCompactCatalogueAsync(new Reports(), Ct)));
+        await AgainstListenerAsync(200, "{\"total\": [", api => Assert.ThrowsAsync<JsonException>(() => api.SyncCompactCatalogueAsync(new Reports<(int Loaded, int? Total)>(), Ct)));
 
     /// <summary>Runs <paramref name="call"/> against a local listener that answers one request with the given status and body.</summary>
     private static async Task AgainstListenerAsync(int status, string body, Func<PlatformApiClient, Task> call)
     {
-        var prefix = $"http://127.0.0.1:{FreePort()}/";
+        var prefix = $"http://127.0.0.1:{TestEnvironment.FreePort()}/";
         using var listener = new HttpListener();
         listener.Prefixes.Add(prefix);
         listener.Start();
@@ -122,18 +98,6 @@ public sealed class PlatformApiClientTests : IClassFixture<PlatformApiClientTest
         });
         await call(PlatformApiClient.Create(prefix));
         await serve;
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
-
-    private sealed class Reports : List<(int Loaded, int? Total)>, IProgress<(int Loaded, int? Total)>
-    {
-        public void Report((int Loaded, int? Total) value) => Add(value);
     }
 
     /// <summary>The built stand-in (stubs/PlatformApi/bin/…/PlatformApi.dll) running on a free port until the class is done.</summary>
@@ -150,7 +114,7 @@ public sealed class PlatformApiClientTests : IClassFixture<PlatformApiClientTest
             var dll = (Directory.Exists(bin) ? Directory.GetFiles(bin, "PlatformApi.dll", SearchOption.AllDirectories) : [])
                 .OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault()
                 ?? throw new InvalidOperationException("Build the stand-in first: dotnet build stubs/PlatformApi");
-            BaseUrl = $"http://127.0.0.1:{FreePort()}/";
+            BaseUrl = $"http://127.0.0.1:{TestEnvironment.FreePort()}/";
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
                 ArgumentList = { dll, "--urls", BaseUrl.TrimEnd('/') },

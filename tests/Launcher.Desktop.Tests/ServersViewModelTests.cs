@@ -1,9 +1,8 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Launcher.Core.Models;
 using Launcher.Desktop.ViewModels;
+using Launcher.Desktop.Views;
 using Launcher.Infrastructure;
 using Xunit;
 
@@ -11,14 +10,14 @@ namespace Launcher.Desktop.Tests;
 
 /// <summary>
 /// The Servers page's view model: filters over a fixed catalogue (SetShowcaseCatalogue), and selection, preflight,
-/// history and the Steam fallback against the PlatformApi stand-in and a copy of stubs/steam.
+/// history, sync, cache, pings, refresh, the DayZ version gate and the Steam fallback against the PlatformApi stand-in and a copy of stubs/steam.
 /// </summary>
 [Collection("SteamPath")]
 public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests.StandIn>, IDisposable
 {
-    private static readonly string[] Variables = ["LAUNCHER_API_URL", "LAUNCHER_STEAM_PATH", "LAUNCHER_STEAM_MASTER"];
+    private static readonly string[] Variables = ["LAUNCHER_API_URL", "LAUNCHER_STEAM_MASTER"];
     private readonly string?[] _previous = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
-    private readonly string _steam = TestEnvironment.CopySteamStandIn();
+    private readonly SteamCopy _steam = new();
     private readonly LauncherSettingsStore _settings;
     private readonly LauncherSettings _savedSettings;
 
@@ -26,7 +25,6 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
     {
         TestEnvironment.Init();
         Environment.SetEnvironmentVariable("LAUNCHER_API_URL", api.BaseUrl);
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", _steam);
         _settings = new LauncherSettingsStore();
         _savedSettings = _settings.Current;
         _settings.Save(_savedSettings with { PlayerName = "Survivor" });
@@ -36,7 +34,7 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
     {
         _settings.Save(_savedSettings);
         for (var i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], _previous[i]);
-        Directory.Delete(_steam, recursive: true);
+        _steam.Dispose();
     }
 
     private ServersViewModel New(LauncherAccessPolicy? policy = null) =>
@@ -44,15 +42,8 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
 
     private static string[] Ids(ServersViewModel vm) => vm.Servers.Select(r => r.Id).ToArray();
 
-    /// <summary>Waits (letting the dispatcher run) until the condition holds; fails after five seconds.</summary>
-    private static async Task Until(Func<bool> condition, Func<string> describe)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition(), describe());
-    }
-
     private static Task UntilRows(ServersViewModel vm, params string[] ids) =>
-        Until(() => Ids(vm).SequenceEqual(ids), () => $"rows [{string.Join(",", Ids(vm))}], expected [{string.Join(",", ids)}]");
+        TestEnvironment.Until(() => Ids(vm).SequenceEqual(ids), () => $"rows [{string.Join(",", Ids(vm))}], expected [{string.Join(",", ids)}]");
 
     private static ServerSummary S(string id, string name, string map, string region, int players, int mods = 0,
         string game = "dayz", bool official = false, bool verified = false, bool passworded = false, bool secure = false,
@@ -159,7 +150,7 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
             Assert.Equal(["dz-eu-001", "dz-asia-017", "dz-eu-002", "dz-na-003"], vm.Servers.TakeWhile(r => r.IsFeatured).Select(r => r.Id));
             Assert.DoesNotContain(vm.Servers.Skip(4), r => r.IsFeatured);
             vm.VerifiedOnly = true;
-            await Until(() => vm.Servers.Count > 0 && vm.Servers.All(r => !r.IsFeatured), () => "still featured");
+            await TestEnvironment.Until(() => vm.Servers.Count > 0 && vm.Servers.All(r => !r.IsFeatured), () => "still featured");
             vm.VerifiedOnly = false;
 
             string[] order = ["dz-sa-015", "dz-eu-002", "dz-eu-001"];
@@ -251,74 +242,127 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
     }
 
     [AvaloniaFact]
-    public async Task DeepLinkAtStart_SelectsTheListedServer_AndSaysWhenTheIdIsUnknown()
+    public async Task DeepLinks_AtStartSelectTheListedServer_ThenAnUnlistedOne_AndSayWhenTheIdIsUnknown()
     {
         using var vm = new ServersViewModel(_settings, null, LauncherAccessPolicy.BrowseOnlyFor("dayz"));
         var synced = false;
         vm.PropertyChanged += (_, _) => synced |= vm.Status.Contains("synced");
         await vm.OpenDeepLinkAsync("dayzplatform://server/dz-eu-002");
-        await Until(() => synced, () => vm.Status); // the start's load and refresh have run
+        await TestEnvironment.Until(() => synced, () => vm.Status); // the start's load and refresh have run
 
         Assert.Equal("dz-eu-002", vm.SelectedServer?.Id);
         Assert.Contains(vm.SelectedServer, vm.Servers);
+        await vm.OpenDeepLinkAsync("dayzplatform://server/a3-eu-020"); // behind the DayZ and passworded filters
+        Assert.Equal(("a3-eu-020", "a3-eu-020"), (vm.SelectedServer?.Id, vm.Servers[0].Id));
         await vm.OpenDeepLinkAsync("dayzplatform://server/dz-unknown");
         Assert.Equal("Server not found for deep link", vm.Error);
+    }
+
+    /// <summary>Points the launcher at a closed API port and at the responder as the Steam master server.</summary>
+    private static void UseSteamMaster(A2sResponder responder)
+    {
+        Environment.SetEnvironmentVariable("LAUNCHER_API_URL", $"http://127.0.0.1:{TestEnvironment.FreePort()}/");
+        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_MASTER", $"127.0.0.1:{responder.Port}");
     }
 
     [AvaloniaFact]
     public async Task Refresh_WhenTheApiIsDown_ListsServersFromTheSteamMaster()
     {
-        using var dead = new TcpListener(IPAddress.Loopback, 0);
-        dead.Start();
-        var deadPort = ((IPEndPoint)dead.LocalEndpoint).Port;
-        dead.Stop();
-        using var responder = new MasterResponder();
-        Environment.SetEnvironmentVariable("LAUNCHER_API_URL", $"http://127.0.0.1:{deadPort}/");
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_MASTER", $"127.0.0.1:{responder.Port}");
+        using var responder = new A2sResponder();
+        UseSteamMaster(responder);
         using var vm = New();
 
         await vm.RefreshCommand.ExecuteAsync(null);
 
         var row = Assert.Single(vm.Servers);
         Assert.Equal($"steam:127.0.0.1:{responder.Port}", row.Id);
-        Assert.Equal("Stand-in Hive", row.Name);
+        Assert.Equal("Test Hive", row.Name);
     }
 
-    /// <summary>One UDP port that lists itself as the master server and answers A2S_INFO without a challenge.</summary>
-    private sealed class MasterResponder : IDisposable
+    [AvaloniaFact]
+    public async Task Sync_ReportsProgressAndSavesTheCache_WhichTheNextStartListsOffline()
     {
-        private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
-        private readonly CancellationTokenSource _stop = new();
-
-        public MasterResponder() => _ = ServeAsync();
-
-        public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
-
-        private async Task ServeAsync()
+        using (var vm = New())
         {
-            try
-            {
-                while (true)
-                {
-                    var request = await _udp.ReceiveAsync(_stop.Token);
-                    byte[] reply = request.Buffer[0] == 0x31
-                        ? [0xFF, 0xFF, 0xFF, 0xFF, 0x66, 0x0A, 127, 0, 0, 1, (byte)(Port >> 8), (byte)Port]
-                        : [0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17, .. Strings("Stand-in Hive", "chernarusplus", "dayz", "DayZ"), 0, 0, 12, 60, 0,
-                            (byte)'d', (byte)'l', 0, 1, .. Strings("1.28"), 0x80 | 0x20, .. BitConverter.GetBytes((ushort)2302), .. Strings("battleye")];
-                    await _udp.SendAsync(reply, request.RemoteEndPoint, _stop.Token);
-                }
-            }
-            catch (OperationCanceledException)
-            {
-            }
+            var statuses = new List<string>();
+            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.Status)) statuses.Add(vm.Status); };
+
+            await vm.RefreshCommand.ExecuteAsync(null);
+
+            Assert.Contains(statuses, s => s.StartsWith("Syncing catalogue… ") && s.EndsWith(" servers"));
+            Assert.Matches(@"^\d+ servers · catalogue synced · showing \d+$", vm.Status);
         }
 
-        private static byte[] Strings(params string[] values) => Encoding.UTF8.GetBytes(string.Concat(values.Select(v => v + "\0")));
+        // Saved servers that are not in the cache would be asked of the API, whose failure ends the start.
+        await new FavoritesStore().SaveAsync([]);
+        await new RecentServersStore().SaveAsync([]);
+        Environment.SetEnvironmentVariable("LAUNCHER_API_URL", $"http://127.0.0.1:{TestEnvironment.FreePort()}/");
+        using var offline = new ServersViewModel(_settings, null, LauncherAccessPolicy.Full);
+        await TestEnvironment.Until(() => offline.Status.Contains("offline"), () => offline.Status);
 
-        public void Dispose()
+        Assert.Matches(@"^\d+ servers · offline cache · saved just now · showing \d+$", offline.Status);
+        Assert.Contains(offline.Servers, r => r.Id == "dz-eu-001");
+    }
+
+    [AvaloniaFact]
+    public async Task Refresh_PingsTheListedServers()
+    {
+        using var vm = New();
+
+        await vm.RefreshCommand.ExecuteAsync(null);
+
+        await TestEnvironment.Until(() => vm.Servers.All(r => r.Ping is not null), () => string.Join(", ", vm.Servers.Select(r => r.PingLabel)));
+        Assert.All(vm.Servers, r => Assert.Matches(@"^\d+ ms$", r.PingLabel));
+    }
+
+    [AvaloniaFact]
+    public async Task RefreshSelected_UpdatesTheRowThroughTheApi_AndASteamRowByQueryingIt()
+    {
+        using (var vm = await SelectAsync("dz-eu-001"))
         {
-            _stop.Cancel();
-            _udp.Dispose();
+            await vm.RefreshSelectedCommand.ExecuteAsync(null);
+
+            Assert.Equal("", vm.Error);
+            Assert.Matches(@"^Updated “Rearmed \| Chernarus EU #1 \| Trader \| Expansion” · online · \d+/60 · 4 mods$", vm.Status);
         }
+
+        using var responder = new A2sResponder();
+        UseSteamMaster(responder);
+        using var steam = New();
+        await steam.RefreshCommand.ExecuteAsync(null);
+        steam.SelectedServer = steam.Servers.Single();
+
+        await steam.RefreshSelectedCommand.ExecuteAsync(null);
+
+        Assert.Equal("Updated “Test Hive” · 12/60 · 2 mods", steam.Status);
+    }
+
+    [AvaloniaFact]
+    public async Task FindServersPage_OutdatedDayZBlocksJoining_OpensSteamDownloads_AndChecksAgain()
+    {
+        var manifest = Path.Combine(_steam.Root, "steamapps", "appmanifest_221100.acf");
+        var current = File.ReadAllText(manifest);
+        File.WriteAllText(manifest, current.Replace("\"StateFlags\"\t\t\"4\"", "\"StateFlags\"\t\t\"6\""));
+        using var vm = New();
+        var window = new Window { Content = new ServersView { DataContext = vm } };
+        window.Show();
+        await vm.RefreshCommand.ExecuteAsync(null);
+        PreflightCheckState? Version() => vm.PreflightChecks.SingleOrDefault(c => c.Label == "DayZ version")?.State;
+
+        // The second selection finds the version already checked, so its answer is ready before the readiness is.
+        foreach (var (id, mods) in new[] { ("dz-sa-015", 0), ("dz-eu-010", 3) })
+        {
+            vm.SelectedServer = vm.Servers.Single(r => r.Id == id);
+            await TestEnvironment.Until(() => vm.PlannedMods.Count == mods && !vm.IsDayZUpdateChecking && Version() == PreflightCheckState.Blocked,
+                () => $"{vm.LaunchButtonLabel}, {Version()}");
+            Assert.Equal(("Update DayZ", false), (vm.LaunchButtonLabel, vm.CanPrepareAndLaunch));
+        }
+
+        vm.OpenSteamDownloadsCommand.Execute(null);
+        Assert.True(TestEnvironment.Opened("steam://open/downloads"), vm.Error);
+        File.WriteAllText(manifest, current);
+        await vm.RefreshDayZUpdateCommand.ExecuteAsync(null);
+        Assert.Equal(("Prepare & Join", PreflightCheckState.Passed, true), (vm.LaunchButtonLabel, Version(), vm.CanPrepareAndLaunch));
+        window.Close();
     }
 }

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Launcher.Desktop.Tests;
 
-/// <summary>The Settings page: saving through the store, defaults, the command-line preview, the diagnostics export.</summary>
+/// <summary>The Settings page: saving through the store (the Discord presence toggle too), defaults, the command-line preview, the links, the diagnostics export.</summary>
 [Collection("ProductProfile")]
 public class SettingsTests
 {
@@ -82,6 +82,19 @@ public class SettingsTests
 
         vm.Profile.DoLogs = true;
         Assert.Contains("-doLogs", vm.CommandLinePreview);
+    }
+
+    [Fact]
+    public void PrivacyHelpAndDiscordLinksOpenInTheBrowser()
+    {
+        var vm = new SettingsViewModel(new LauncherSettingsStore());
+
+        vm.OpenPrivacyPolicyCommand.Execute(null);
+        vm.OpenHelpWebsiteCommand.Execute(null);
+        vm.OpenDiscordCommand.Execute(null);
+
+        Assert.All([LauncherCommunityLinks.PrivacyPolicyUrl, LauncherCommunityLinks.HelpWebsiteUrl, LauncherCommunityLinks.DiscordInviteUrl],
+            link => Assert.True(TestEnvironment.Opened(link), link));
     }
 
     [Fact]

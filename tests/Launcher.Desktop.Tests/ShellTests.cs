@@ -1,3 +1,5 @@
+using System.Net.Sockets;
+using System.Text;
 using Avalonia.Headless.XUnit;
 using Launcher.Api;
 using Launcher.Core.Models;
@@ -8,9 +10,15 @@ namespace Launcher.Desktop.Tests;
 
 // Shares the collection of the other tests that write settings.json, so they never run at the same time.
 [Collection("ProductProfile")]
-public class ShellTests
+public class ShellTests : IClassFixture<PlatformApiClientTests.StandIn>
 {
-    public ShellTests() => TestEnvironment.Init();
+    private readonly string _apiUrl;
+
+    public ShellTests(PlatformApiClientTests.StandIn api)
+    {
+        TestEnvironment.Init();
+        _apiUrl = api.BaseUrl;
+    }
 
     private static ShellViewModel NewShell() => new(LauncherAccessPolicy.Full);
 
@@ -115,7 +123,7 @@ public class ShellTests
     public async Task UpdateDownload_WritesThePackageWithProgress()
     {
         using var listener = new System.Net.HttpListener();
-        var port = FreePort();
+        var port = TestEnvironment.FreePort();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         var body = new byte[200_000];
@@ -127,11 +135,11 @@ public class ShellTests
             await context.Response.OutputStream.WriteAsync(body);
             context.Response.Close();
         });
-        var reports = new List<double>();
+        var reports = new Reports<double>();
 
         var path = await LauncherUpdateDownloader.DownloadAsync(
             new Uri($"http://127.0.0.1:{port}/files/shell-test-package.bin"),
-            new SyncProgress(reports.Add),
+            reports,
             TestContext.Current.CancellationToken);
         await serve;
 
@@ -203,18 +211,79 @@ public class ShellTests
         Assert.True(next.IsAnnouncementVisible);
     }
 
-    private static int FreePort()
+    [AvaloniaFact]
+    public async Task DiscordButtonOpensTheInvite_AndThePresenceFollowsTheSettingsToggle()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+        using var discord = new DiscordClientStandIn();
+        var previousApi = Environment.GetEnvironmentVariable("LAUNCHER_API_URL");
+        Environment.SetEnvironmentVariable("LAUNCHER_API_URL", _apiUrl);
+        var store = new LauncherSettingsStore();
+        store.Save(store.Current with { DiscordPresenceEnabled = true });
+        try
+        {
+            using var shell = NewShell();
+            shell.OpenDiscordCommand.Execute(null);
+            Assert.True(TestEnvironment.Opened(LauncherCommunityLinks.DiscordInviteUrl));
+
+            // The stand-in's config enables presence; the launcher shows what the user does until the setting is off.
+            await discord.Until(activity => activity.Contains("\"details\":\"Browsing servers\""));
+            shell.Settings.EnableDiscordRichPresence = false;
+            shell.Settings.SaveCommand.Execute(null);
+            await discord.Until(activity => !activity.Contains("\"activity\":{"));
+            shell.Settings.EnableDiscordRichPresence = true;
+            shell.Settings.SaveCommand.Execute(null);
+            await discord.Until(activity => activity.Contains("Browsing servers"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LAUNCHER_API_URL", previousApi);
+        }
     }
 
-    // Progress<T> posts to a synchronization context; this one reports inline so the list is complete on return.
-    private sealed class SyncProgress(Action<double> report) : IProgress<double>
+    /// <summary>
+    /// Listens where a Discord client's IPC socket would be ($XDG_RUNTIME_DIR/discord-ipc-0), answers the handshake
+    /// with READY and keeps the last SET_ACTIVITY command the launcher sends.
+    /// </summary>
+    private sealed class DiscordClientStandIn : IDisposable
     {
-        public void Report(double value) => report(value);
+        private readonly Socket _listener = new(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        private readonly List<string> _activities = [];
+
+        public DiscordClientStandIn()
+        {
+            var path = Path.Combine(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR")!, "discord-ipc-0");
+            File.Delete(path);
+            _listener.Bind(new UnixDomainSocketEndPoint(path));
+            _listener.Listen();
+            _ = Task.Run(async () =>
+            {
+                using var stream = new NetworkStream(await _listener.AcceptAsync(), ownsSocket: true);
+                var header = new byte[8];
+                while (true)
+                {
+                    await stream.ReadExactlyAsync(header);
+                    var body = new byte[BitConverter.ToInt32(header, 4)];
+                    await stream.ReadExactlyAsync(body);
+                    var text = Encoding.UTF8.GetString(body);
+                    if (BitConverter.ToInt32(header, 0) == 0)
+                    {
+                        var ready = Encoding.UTF8.GetBytes("""{"cmd":"DISPATCH","evt":"READY","data":{"v":1,"user":{"id":"1","username":"tester"}}}""");
+                        await stream.WriteAsync((byte[])[.. BitConverter.GetBytes(1), .. BitConverter.GetBytes(ready.Length), .. ready]);
+                    }
+                    else if (text.Contains("\"SET_ACTIVITY\""))
+                    {
+                        lock (_activities) _activities.Add(text);
+                    }
+                }
+            });
+        }
+
+        /// <summary>Waits until the last activity command sent matches.</summary>
+        public Task Until(Func<string, bool> matches) => TestEnvironment.Until(() =>
+        {
+            lock (_activities) return _activities.Count > 0 && matches(_activities[^1]);
+        }, () => { lock (_activities) return string.Join("\n", _activities); });
+
+        public void Dispose() => _listener.Dispose();
     }
 }

@@ -1,59 +1,147 @@
 using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using Launcher.Core.Models;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Launcher.Desktop.ViewModels;
-using Launcher.GameAdapters.DayZ;
+using Launcher.Desktop.Views;
 using Launcher.Infrastructure;
 
 namespace Launcher.Desktop.Tests;
 
 /// <summary>
-/// The start as App runs it: a Steam answer of "not owned" ends in browse-only access; the deep-link scheme's handler
-/// entry starts this launcher.
+/// The start as App and Program run it: in this process for the picker and the ownership gate (the Steamworks
+/// stand-in answers "not owned"), and as a process of its own on an Xvfb display for arguments, exit codes and the
+/// deep-link scheme's handler entry.
 /// </summary>
 [Collection("SteamPath")]
-public class StartupTests
+public class StartupTests : IClassFixture<PlatformApiClientTests.StandIn>
 {
-    public StartupTests() => TestEnvironment.Init();
+    private readonly string _apiUrl;
+
+    public StartupTests(PlatformApiClientTests.StandIn api)
+    {
+        TestEnvironment.Init();
+        _apiUrl = api.BaseUrl;
+    }
+
+    /// <summary>App's start in the combined build with no game chosen: the game picker is its main window.</summary>
+    private static GamePickerWindow StartWithPicker(ClassicDesktopStyleApplicationLifetime desktop)
+    {
+        typeof(LauncherProductProfile).GetField("_selected", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        new App { ApplicationLifetime = desktop }.OnFrameworkInitializationCompleted();
+        var picker = Assert.IsType<GamePickerWindow>(desktop.MainWindow);
+        picker.Show();
+        return picker;
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
-    public async Task NotOwnedGameOpensTheLauncherInBrowseOnlyMode()
+    public async Task CombinedStart_PickerThenSteamSaysNotOwned_BrowseAnywayOpensTheMainWindowBrowseOnly()
     {
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", Path.Combine(TestEnvironment.RepoRoot, "stubs", "steam"));
+        using var steam = new SteamCopy();
+        var previousApi = Environment.GetEnvironmentVariable("LAUNCHER_API_URL");
+        Environment.SetEnvironmentVariable("LAUNCHER_API_URL", _apiUrl);
         try
         {
-            using var steam = new DayZSteamworksSession();
-            Assert.True(steam.TryInitialize(out _));
-            Assert.True(steam.TryCheckDayZOwnership(out var owns, out _));
-            Assert.False(owns);
-            var gate = StartupGateResult.GameNotOwned("DayZ");
-            Assert.False(gate.OwnershipVerified);
-            Assert.Contains("DayZ", gate.DialogMessage);
+            var desktop = new ClassicDesktopStyleApplicationLifetime();
+            var picker = StartWithPicker(desktop);
+            Click(picker.DayZButton);
 
-            var policy = LauncherAccessPolicy.BrowseOnlyFor("dayz");
-            Assert.False(policy.CanAccessGame("dayz"));
-            using var servers = new ServersViewModel(new LauncherSettingsStore(), null, policy, initialize: false);
-            servers.SetShowcaseCatalogue([new ServerSummary("dz-1", "dayz", "Alpha", "chernarusplus", "EU", 3, 60,
-                new ServerEndpoint("127.0.0.1", 2302, 27016), 0, false, true, true, false, true, true, false)]);
-            await servers.LaunchSelectedCommand.ExecuteAsync(null);
+            var error = Assert.IsType<StartupErrorWindow>(desktop.MainWindow);
+            Assert.False(picker.IsVisible);
+            Assert.Equal(("DayZ is not owned", true), (error.Title, error.IsVisible));
+            Click(error.BrowseButton);
 
-            Assert.Equal("Browsing only", servers.Status);
-            Assert.Equal(policy.GetAccessBlockReason("dayz"), servers.Error);
+            var main = Assert.IsType<MainWindow>(desktop.MainWindow);
+            using var shell = Assert.IsType<ShellViewModel>(main.DataContext);
+            Assert.True(main.IsVisible);
+            await TestEnvironment.Until(() => shell.Servers.Status.Contains("synced"), () => shell.Servers.Status);
+            shell.Servers.SelectedServer = shell.Servers.Servers[0];
+            await shell.Servers.PlaySelectedCommand.ExecuteAsync(null);
+            Assert.StartsWith("Browsing only: Steam did not confirm that this account owns DayZ.", shell.Servers.Error);
+            main.Hide();
         }
         finally
         {
-            Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", null);
+            Environment.SetEnvironmentVariable("LAUNCHER_API_URL", previousApi);
         }
     }
 
-    [Fact]
-    public void SchemeHandlerEntry_UnderTheDotnetHost_RunsTheEntryAssemblyWithTheLink()
+    [AvaloniaFact]
+    public void Picker_OpensTheDiscordInvite_AndShowsWhyTheChosenGameCannotStart()
     {
-        var dotnet = Path.Combine(TestEnvironment.Root, "dotnet");
-        var data = Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!).FullName;
-        ProtocolRegistrar.WriteDesktopEntry("dayzplatform", "URL:DayZ Protocol", dotnet);
+        var picker = StartWithPicker(new ClassicDesktopStyleApplicationLifetime());
+        Click(picker.GetLogicalDescendants().OfType<Button>().Single(b => b != picker.DayZButton && b != picker.Arma3Button));
+        Assert.True(TestEnvironment.Opened(LauncherCommunityLinks.DiscordInviteUrl));
 
-        var entry = Path.Combine(data, "applications", "dayzplatform-handler.desktop");
-        Assert.Contains($"Exec={dotnet} {Assembly.GetEntryAssembly()!.Location} %u", File.ReadAllLines(entry));
+        // The data folder cannot be made where a file stands.
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var file = Path.Combine(TestEnvironment.Root, "not-a-folder");
+        File.WriteAllText(file, "");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", file);
+        try
+        {
+            Click(picker.Arma3Button);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        }
+
+        Assert.True(picker.ErrorText.IsVisible);
+        Assert.Contains(file, picker.ErrorText.Text);
+        Assert.True(picker.IsVisible && picker.DayZButton.IsEnabled);
+        picker.Hide();
+    }
+
+    [Fact]
+    public void GameArgumentOrALinksScheme_SkipsThePicker_AndAnUnknownGamePrintsTheUsageAndExits2()
+    {
+        foreach (var (args, game) in new[] { (new[] { "--game", "dayz" }, "DayZ"), (["arma3platform://server/a3-eu-020"], "Arma 3") })
+        {
+            using var launcher = new LauncherProcess(args);
+            launcher.Window(game + " is not owned");
+        }
+
+        using var unknown = new LauncherProcess("--game", "minecraft");
+        Assert.Equal(2, unknown.ExitCode);
+        Assert.Equal("Usage: --game dayz|arma3 [deep link]", unknown.StandardError.Trim());
+    }
+
+    [Fact]
+    public void StartupErrorWindow_EscapeAndExitEndTheProcessWith1_BrowseAnywayOpensTheMainWindow()
+    {
+        foreach (var keys in new[] { new[] { "Escape" }, ["shift+Tab", "space"] })
+        {
+            using var launcher = new LauncherProcess("--game", "dayz");
+            launcher.Keys(launcher.Window("DayZ is not owned"), keys);
+            Assert.Equal(1, launcher.ExitCode);
+        }
+
+        using var browsing = new LauncherProcess("--game", "dayz");
+        browsing.Keys(browsing.Window("DayZ is not owned"), "Return");
+        browsing.Window(LauncherProductProfile.Current.ProductName);
+    }
+
+    [Fact]
+    public void Start_RegistersTheSchemeHandler_ThatRunsThisLauncherWithTheLink()
+    {
+        using var launcher = new LauncherProcess("--game", "dayz");
+        launcher.Window("DayZ is not owned");
+
+        var applications = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "applications");
+        var exec = $"Exec={Environment.GetEnvironmentVariable("DOTNET_HOST_PATH")} {Path.Combine(AppContext.BaseDirectory, "Launcher.Desktop.dll")} %u";
+        foreach (var scheme in new[] { "dayzplatform", "arma3platform" })
+        {
+            var entry = File.ReadAllLines(Path.Combine(applications, scheme + "-handler.desktop"));
+            Assert.Contains($"MimeType=x-scheme-handler/{scheme};", entry);
+            Assert.Contains(exec, entry);
+            // xdg-mime (Debian's xdg-utils) makes it the scheme's default.
+            Assert.Contains($"x-scheme-handler/{scheme}={scheme}-handler.desktop",
+                File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "mimeapps.list")));
+        }
     }
 }

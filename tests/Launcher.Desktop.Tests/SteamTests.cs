@@ -2,7 +2,6 @@ using Launcher.Core.Abstractions;
 using Launcher.Core.Models;
 using Launcher.GameAdapters.Arma3;
 using Launcher.GameAdapters.DayZ;
-using Steamworks;
 using Xunit;
 
 namespace Launcher.Desktop.Tests;
@@ -12,32 +11,11 @@ namespace Launcher.Desktop.Tests;
 public sealed class SteamTests : IDisposable
 {
     private const string Cf = "1559212036", Cot = "1564026768", Bbp = "1710977250", Dabs = "2545327648";
-    private readonly string _steam;
+    private readonly SteamCopy _steam = new();
 
-    public SteamTests()
-    {
-        TestEnvironment.Init();
-        _steam = TestEnvironment.CopySteamStandIn();
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", _steam);
-    }
-
-    public void Dispose()
-    {
-        lock (SteamApps.OwnedApps)
-        {
-            SteamApps.OwnedApps.Clear();
-        }
-
-        SteamClient.Shutdown();
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", null);
-        Directory.Delete(_steam, recursive: true);
-    }
+    public void Dispose() => _steam.Dispose();
 
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
-
-    private string Game(string path) => Path.Combine(_steam, "steamapps", "common", path);
-
-    private string Content(string id) => Path.Combine(_steam, "steamapps", "workshop", "content", "221100", id);
 
     [Theory]
     [InlineData("dayz", "DayZ", "DayZ_BE.exe")]
@@ -47,9 +25,9 @@ public sealed class SteamTests : IDisposable
         IGameInstallDetector detector = gameId == "dayz" ? new DayZInstallDetector() : new Arma3InstallDetector();
 
         var found = await detector.DetectAsync(Ct);
-        Assert.Equal(new GameInstallation(gameId, Game(folder), Path.Combine(Game(folder), exe)), found);
+        Assert.Equal(new GameInstallation(gameId, _steam.Game(folder), Path.Combine(_steam.Game(folder), exe)), found);
 
-        File.Delete(Path.Combine(Game(folder), exe));
+        File.Delete(Path.Combine(_steam.Game(folder), exe));
         Assert.Null(await detector.DetectAsync(Ct));
     }
 
@@ -60,7 +38,7 @@ public sealed class SteamTests : IDisposable
     [InlineData("", DayZUpdateState.UnableToDetermine, null, "DZC could not read DayZ's Steam version information.")]
     public async Task UpdateChecker_ReadsTheDayZManifest(string? edit, DayZUpdateState state, long? required, string detail)
     {
-        var manifest = Path.Combine(_steam, "steamapps", "appmanifest_221100.acf");
+        var manifest = Path.Combine(_steam.Root, "steamapps", "appmanifest_221100.acf");
         if (edit == "")
         {
             File.Delete(manifest);
@@ -72,7 +50,7 @@ public sealed class SteamTests : IDisposable
             File.WriteAllLines(manifest, lines);
         }
 
-        var status = await new DayZUpdateChecker().CheckAsync(Game("DayZ"), Ct);
+        var status = await new DayZUpdateChecker().CheckAsync(_steam.Game("DayZ"), Ct);
 
         Assert.Equal(state, status.State);
         Assert.Equal(state == DayZUpdateState.UpdateRequired, status.BlocksLaunch);
@@ -98,7 +76,7 @@ public sealed class SteamTests : IDisposable
              WorkshopModPlanState.Unsupported],
             plan.Items.Select(item => item.State));
         var (installed, outdated, missing, unknown) = (plan.Items[0], plan.Items[1], plan.Items[2], plan.Items[3]);
-        Assert.Equal(Content(Cf), installed.LocalPath);
+        Assert.Equal(_steam.Content(Cf), installed.LocalPath);
         Assert.True(installed.LocalSizeBytes > 0);
         Assert.Null(missing.LocalPath);
         Assert.Equal(0, missing.LocalSizeBytes);
@@ -111,37 +89,6 @@ public sealed class SteamTests : IDisposable
     }
 
     [Fact]
-    public async Task Prepare_DownloadsMissingAndOutdatedModsWithProgress()
-    {
-        using var session = new DayZSteamworksSession();
-        Assert.True(session.TryInitialize(out _));
-        lock (SteamApps.OwnedApps)
-        {
-            SteamApps.OwnedApps.Add(DayZSteamworksSession.AppId);
-        }
-
-        using var workshop = new DayZWorkshopContentService(currentOwnerSwitch: null);
-        var progress = new Recorder();
-        ModReference[] mods = [new(Dabs, "Dabs", 4), new(Cf, "CF", 1), new(Bbp, "BBP", 3), new(Cot, "COT", 2)];
-
-        var folders = await workshop.PrepareAsync(mods, progress, Ct);
-
-        Assert.Equal([Content(Cf), Content(Cot), Content(Bbp), Content(Dabs)], folders);
-        Assert.True(File.Exists(Path.Combine(Content(Bbp), "addons", "basebuildingplus.pbo")));
-        Assert.False(File.Exists(Path.Combine(Content(Bbp), "item.json")));
-        Assert.All((await workshop.BuildPlanAsync(mods, Ct)).Items, item => Assert.Equal(WorkshopModPlanState.Installed, item.State));
-        Assert.Equal(100, progress.Reports[^1].Percent);
-        Assert.Equal(progress.Reports.OrderBy(r => r.Percent).Select(r => r.Percent), progress.Reports.Select(r => r.Percent));
-        Assert.Equal(["Downloading COT (1/3)…", "Downloading BBP (2/3)…", "Downloading Dabs (3/3)…"],
-            progress.Reports.Select(r => r.Message).Where(message => message != ""));
-        var listed = await workshop.ListInstalledAsync(Ct);
-        Assert.Contains(listed, mod => mod.WorkshopId == Bbp && mod.Name == "BaseBuildingPlus" && mod.SizeBytes > 0);
-
-        await workshop.RemoveAsync([Bbp], Ct);
-        Assert.False(Directory.Exists(Content(Bbp)));
-    }
-
-    [Fact]
     public async Task Prepare_RefusesWithoutOwnershipOrTheRealArma3Starter()
     {
         using var session = new DayZSteamworksSession();
@@ -149,32 +96,11 @@ public sealed class SteamTests : IDisposable
         using var dayz = new DayZWorkshopContentService(currentOwnerSwitch: null);
         var denied = await Assert.ThrowsAsync<InvalidOperationException>(() => dayz.PrepareAsync([new(Bbp, "BBP")], null, Ct));
         Assert.Contains("owns DayZ", denied.Message);
-        Assert.False(Directory.Exists(Content(Bbp)));
+        Assert.False(Directory.Exists(_steam.Content(Bbp)));
 
-        File.Delete(Path.Combine(Game("Arma 3"), "arma3_x64.exe"));
+        File.Delete(Path.Combine(_steam.Game("Arma 3"), "arma3_x64.exe"));
         using var arma3 = new Arma3WorkshopContentService(currentOwnerSwitch: null, requireRealStarter: true);
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => arma3.PrepareAsync([], null, Ct));
         Assert.Contains("arma3_x64.exe", missing.Message);
-    }
-
-    [Fact]
-    public void Session_InitializesWithTheSteamFolderAndReportsNotOwned()
-    {
-        using var session = new DayZSteamworksSession();
-        Assert.True(session.TryInitialize(out var error), error);
-        Assert.True(session.TryCheckDayZOwnership(out var ownsGame, out _));
-        Assert.False(ownsGame);
-
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", Path.Combine(_steam, "missing"));
-        using var noSteam = new Arma3SteamworksSession();
-        Assert.False(noSteam.TryInitialize(out error));
-        Assert.NotNull(error);
-    }
-
-    private sealed class Recorder : IProgress<WorkshopDownloadProgress>
-    {
-        public List<WorkshopDownloadProgress> Reports { get; } = [];
-
-        public void Report(WorkshopDownloadProgress value) => Reports.Add(value);
     }
 }

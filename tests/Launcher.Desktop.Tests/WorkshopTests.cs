@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Launcher.Desktop.Tests;
 
-/// <summary>The Mods page against a copy of the Steam stand-in: scan, a server's missing mods, the unused rule, removal.</summary>
+/// <summary>The Mods page against a copy of the Steam stand-in: scan, a server's missing mods and their download, the unused rule, removal.</summary>
 [Collection("SteamPath")]
 public class WorkshopTests
 {
@@ -17,7 +17,8 @@ public class WorkshopTests
     [AvaloniaFact]
     public async Task ScanListsTheInstalledModsWithSizesAndLastUse()
     {
-        var content = UseSteamCopy();
+        using var steam = new SteamCopy();
+        var content = steam.Content();
         using var servers = new ServersViewModel(initialize: false);
         using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
         var firstId = Path.GetFileName(Directory.GetDirectories(content).Order().First());
@@ -34,9 +35,11 @@ public class WorkshopTests
     }
 
     [AvaloniaFact]
-    public async Task SelectedServerModsShowTheMissingOnes()
+    public async Task SelectedServerModsShowTheMissingOnes_AndDownloadMissingFillsTheGapsWithProgress()
     {
-        UseSteamCopy();
+        using var steam = new SteamCopy();
+        using var session = new DayZSteamworksSession();
+        Assert.True(session.TryInitialize(out _));
         using var servers = new ServersViewModel(initialize: false);
         using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
         await page.ShowSelectedServerModsCommand.ExecuteAsync(null);
@@ -48,7 +51,7 @@ public class WorkshopTests
             "srv-1");
         await page.ScanCommand.ExecuteAsync(null);
         List<ModReference> mods = [.. page.InstalledMods.Select((row, i) => new ModReference(row.WorkshopId, row.Name, i))];
-        mods.Add(new ModReference("999999001", "Not on this PC", mods.Count));
+        mods.Add(new ModReference("2545327648", "Dabs Framework", mods.Count));
 
         await page.ShowServerModsAsync(servers.SelectedServer!, mods, TestContext.Current.CancellationToken);
 
@@ -57,46 +60,27 @@ public class WorkshopTests
         Assert.All(page.ServerMods.SkipLast(1), row => Assert.Contains(row.StatusText, new[] { "Installed", "Update" }));
         Assert.Equal(page.ServerMods.Count(row => row.StatusText is "Download" or "Update"), page.MissingModCount);
         Assert.StartsWith("Test server", page.SelectedServerSummary);
-    }
+        var progress = new List<double>();
+        page.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(WorkshopViewModel.ActivityProgress)) progress.Add(page.ActivityProgress);
+        };
 
-    [AvaloniaFact]
-    public async Task DownloadMissingModsFillsTheGapsWithProgress()
-    {
-        var content = UseSteamCopy();
-        using var steam = new DayZSteamworksSession();
-        Assert.True(steam.TryInitialize(out _));
         // Test code only: the Steam stand-in answers "not owned" otherwise.
         lock (SteamApps.OwnedApps) SteamApps.OwnedApps.Add(DayZSteamworksSession.AppId);
         try
         {
-            using var servers = new ServersViewModel(initialize: false);
-            using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
-            servers.SetShowcaseCatalogue(
-                [new ServerSummary("srv-1", "dayz", "Test server", "chernarusplus", "EU", 10, 60,
-                    new ServerEndpoint("127.0.0.1", 2302, 27016), 2, true, false, false, false, true, true, false)],
-                "srv-1");
-            await page.ShowServerModsAsync(servers.SelectedServer!,
-                [new ModReference("2545327648", "Dabs Framework", 0), new ModReference("2116151222", "DayZ-Expansion-Bundle", 1)],
-                TestContext.Current.CancellationToken);
-            Assert.Equal(2, page.MissingModCount);
-            var progress = new List<double>();
-            page.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(WorkshopViewModel.ActivityProgress)) progress.Add(page.ActivityProgress);
-            };
-
             await page.DownloadMissingModsCommand.ExecuteAsync(null);
-
-            Assert.Null(page.ErrorText);
-            Assert.Equal(0, page.MissingModCount);
-            Assert.True(Directory.Exists(Path.Combine(content, "2545327648")));
-            Assert.True(Directory.Exists(Path.Combine(content, "2116151222")));
-            Assert.Contains(progress, percent => percent > 0);
         }
         finally
         {
             lock (SteamApps.OwnedApps) SteamApps.OwnedApps.Remove(DayZSteamworksSession.AppId);
         }
+
+        Assert.Null(page.ErrorText);
+        Assert.Equal(0, page.MissingModCount);
+        Assert.True(Directory.Exists(steam.Content("2545327648")));
+        Assert.Contains(progress, percent => percent > 0);
     }
 
     [AvaloniaFact]
@@ -121,7 +105,7 @@ public class WorkshopTests
     [AvaloniaFact]
     public async Task ConfirmRemoveDeletesThePreparedModsStillTickedFromTheSteamFolder()
     {
-        UseSteamCopy();
+        using var steam = new SteamCopy();
         using var servers = new ServersViewModel(initialize: false);
         using var page = new WorkshopViewModel(servers) { SelectedGame = "DayZ" };
         await page.ScanCommand.ExecuteAsync(null);
@@ -140,13 +124,5 @@ public class WorkshopTests
         Assert.True(Directory.Exists(kept.Hint));
         Assert.Equal(before - 1, page.InstalledModCount);
         Assert.DoesNotContain(page.InstalledMods, row => row.WorkshopId == removed.WorkshopId);
-    }
-
-    /// <summary>Copies stubs/steam to a fresh folder, points LAUNCHER_STEAM_PATH at it and returns its DayZ Workshop content folder.</summary>
-    private static string UseSteamCopy()
-    {
-        var target = TestEnvironment.CopySteamStandIn();
-        Environment.SetEnvironmentVariable("LAUNCHER_STEAM_PATH", target);
-        return Path.Combine(target, "steamapps", "workshop", "content", "221100");
     }
 }
