@@ -69,6 +69,7 @@ public class App : Application
                     desktop.MainWindow = new StartupErrorWindow(
                         "TALDANO Launcher could not start",
                         error ?? "The selected game could not be initialized.");
+                    desktop.MainWindow.Closed += (_, _) => desktop.Shutdown(exitCode: 1);
                 }
             }
         }

@@ -278,9 +278,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
                 return;
             }
 
-            // The stored preflight is reapplied first so that the version status and any launch
-            // block below are applied last and override it.
-            if (_currentPreflight is not null)
+            // The selected server's stored preflight is reapplied first so that the version status
+            // and any launch block below are applied last and override it.
+            if (_currentPreflight is not null && _preflightServerId == selectedId)
             {
                 ApplyPreflight(_currentPreflight);
             }
@@ -415,12 +415,12 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Prefers the stored preflight result; only when there is none does it use the fallback flag
-    /// to choose between the Join and Resolve issues states.
+    /// Prefers the selected server's stored preflight result; only when there is none does it use
+    /// the fallback flag to choose between the Join and Resolve issues states.
     /// </summary>
     private void RestoreBasePreflight(bool fallbackCanLaunch)
     {
-        if (_currentPreflight is not null)
+        if (_currentPreflight is not null && _preflightServerId == SelectedServer?.Id)
         {
             ApplyPreflight(_currentPreflight);
             return;

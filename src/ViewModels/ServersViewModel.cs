@@ -113,6 +113,10 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         _searchCts?.Dispose();
         _pingCts?.Cancel();
         _pingCts?.Dispose();
+        _selectionExperienceCts?.Cancel();
+        _selectionExperienceCts?.Dispose();
+        _serverIntelligenceCts?.Cancel();
+        _serverIntelligenceCts?.Dispose();
         SettingsStore.Changed -= OnSettingsChanged;
         if (_discord is not null)
         {

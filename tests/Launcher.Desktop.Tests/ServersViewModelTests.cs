@@ -207,6 +207,11 @@ public sealed class ServersViewModelTests : IClassFixture<PlatformApiClientTests
         Assert.True(vm.CanPrepareAndLaunch);
         Assert.Equal(PreflightCheckState.Warning, vm.PreflightChecks.Single(c => c.Label == "Required mods").State);
         Assert.Equal(3, vm.PlannedMods.Count);
+
+        // A version check that answers before the next server's readiness does not bring back this server's result.
+        vm.SelectedServer = vm.Servers.Single(r => r.Id == "dz-sa-015");
+        await vm.RefreshDayZUpdateGateAsync();
+        Assert.Equal("Join", vm.LaunchButtonLabel);
     }
 
     [AvaloniaFact]

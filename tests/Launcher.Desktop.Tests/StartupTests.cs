@@ -124,6 +124,16 @@ public class StartupTests : IClassFixture<PlatformApiClientTests.StandIn>
         using var browsing = new LauncherProcess("--game", "dayz");
         browsing.Keys(browsing.Window("DayZ is not owned"), "Return");
         browsing.Window(LauncherProductProfile.Current.ProductName);
+
+        // A start that fails before the gate (no data folder where a file stands) shows why; closing that ends it too.
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var file = Path.Combine(TestEnvironment.Root, "not-a-folder");
+        File.WriteAllText(file, "");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", file);
+        using var failing = new LauncherProcess("--game", "dayz");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        failing.Keys(failing.Window(LauncherProductProfile.Current.ProductName + " could not start"), "Escape");
+        Assert.Equal(1, failing.ExitCode);
     }
 
     [Fact]
