@@ -113,10 +113,13 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         _searchCts?.Dispose();
         _pingCts?.Cancel();
         _pingCts?.Dispose();
+        // Nulled as ResetSelectionExperience does, since a selection posted before Dispose still starts a load.
         _selectionExperienceCts?.Cancel();
         _selectionExperienceCts?.Dispose();
+        _selectionExperienceCts = null;
         _serverIntelligenceCts?.Cancel();
         _serverIntelligenceCts?.Dispose();
+        _serverIntelligenceCts = null;
         SettingsStore.Changed -= OnSettingsChanged;
         if (_discord is not null)
         {
