@@ -280,14 +280,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
 
             // The selected server's stored preflight is reapplied first so that the version status
             // and any launch block below are applied last and override it.
-            if (_currentPreflight is not null && _preflightServerId == selectedId)
-            {
-                ApplyPreflight(_currentPreflight);
-            }
-            else
-            {
-                RestoreBasePreflight(baseCanLaunch);
-            }
+            RestoreBasePreflight(baseCanLaunch);
 
             ApplyDayZUpdateStatus(update);
             AddDayZVersionCheck(update);
