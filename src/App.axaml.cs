@@ -172,7 +172,7 @@ public class App : Application
                 // second Shutdown.
                 _gameInitialized = true;
                 // Posted, because this can run before the lifetime has started its dispatcher loop.
-                global::Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown());
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown());
                 return true;
             }
 
@@ -361,14 +361,14 @@ public class App : Application
         // Logged at background priority after opening so the memory snapshot does not delay the
         // first render.
         mainWindow.Opened += (_, _) =>
-            global::Avalonia.Threading.Dispatcher.UIThread.Post(
+            Avalonia.Threading.Dispatcher.UIThread.Post(
                 () => MemoryDiagnostics.Log(
                     new FileDiagnosticLogger(
                         Path.Combine(
                             LauncherProductProfile.Current.DataDirectory,
                             "launcher.log")),
                     "window-opened"),
-                global::Avalonia.Threading.DispatcherPriority.Background);
+                Avalonia.Threading.DispatcherPriority.Background);
 
         desktop.MainWindow = mainWindow;
         desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
@@ -420,7 +420,7 @@ public class App : Application
     {
         // Posting to the UI thread lets forwarded activations arrive from any thread; the listener
         // callback may not run on the dispatcher.
-        Action<string> handler = uri => global::Avalonia.Threading.Dispatcher.UIThread.Post(
+        Action<string> handler = uri => Avalonia.Threading.Dispatcher.UIThread.Post(
             () => ActivateExistingWindow(desktop, uri));
 
         string[] queuedActivations;
@@ -452,9 +452,9 @@ public class App : Application
             return;
         }
 
-        if (window.WindowState == global::Avalonia.Controls.WindowState.Minimized)
+        if (window.WindowState == WindowState.Minimized)
         {
-            window.WindowState = global::Avalonia.Controls.WindowState.Normal;
+            window.WindowState = WindowState.Normal;
         }
 
         if (!window.IsVisible)

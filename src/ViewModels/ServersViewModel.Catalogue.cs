@@ -666,10 +666,8 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             var incoming = DayZSteamServerBrowser.FilterFakeServers(await SyncCatalogueAsync(progress, cts.Token));
             if (generation != _loadGeneration)
                 return;
-            var favorites = await _favorites.LoadAsync();
-            _favoriteIds = favorites;
-            var history = await _recent.LoadAsync();
-            _recentIds = history;
+            _favoriteIds = await _favorites.LoadAsync();
+            _recentIds = await _recent.LoadAsync();
             // Favourites and recents are loaded first, so their fresh ids are used. Fallbacks must
             // be taken while _catalogue still holds the previous data, because the next line
             // replaces it.
@@ -749,7 +747,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     /// Ids that parse as a Steam host and port are read through DayZSteamServerBrowser with that
     /// host and port; all other ids are requested from the backend.
     /// </summary>
-    private async Task<IReadOnlyList<Launcher.Core.Models.ModReference>> LoadServerModsAsync(string serverId, CancellationToken ct = default)
+    private async Task<IReadOnlyList<ModReference>> LoadServerModsAsync(string serverId, CancellationToken ct = default)
     {
         if (DayZSteamServerBrowser.TryParseSteamId(serverId, out var host, out var port))
             return await DayZSteamServerBrowser.ReadModsAsync(host, port, ct);

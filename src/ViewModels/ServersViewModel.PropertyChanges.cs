@@ -14,7 +14,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
 {
     /// <summary>
     /// Static initializers finish before any instance initializer runs, so GameOptions and
-    /// _selectedGame can read ProductProfile even though it is declared in another piece.
+    /// _selectedGame can read ProductProfile even though it is declared in another partial file.
     /// </summary>
     private static readonly LauncherProductProfile ProductProfile = LauncherProductProfile.Current;
 

@@ -27,21 +27,21 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        List<string> etherIds = new(uniqueIds.Count);
+        List<string> apiIds = new(uniqueIds.Count);
         foreach (string id in uniqueIds)
         {
             // Ids that do not parse as Steam ids are batched for the status query below.
             if (!DayZSteamServerBrowser.TryParseSteamId(id, out string address, out int port))
             {
-                etherIds.Add(id);
+                apiIds.Add(id);
                 continue;
             }
 
             // An endpoint match moves the saved entry onto the catalogue's id, and that server is
             // not queried.
-            if (_catalogue.TryFindByQueryEndpoint(address, port, out ServerSummary? etherMatch) && etherMatch is not null)
+            if (_catalogue.TryFindByQueryEndpoint(address, port, out ServerSummary? endpointMatch) && endpointMatch is not null)
             {
-                await MigrateSavedServerIdAsync(id, etherMatch.Id);
+                await MigrateSavedServerIdAsync(id, endpointMatch.Id);
                 continue;
             }
 
@@ -53,20 +53,20 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             }
         }
 
-        if (etherIds.Count == 0)
+        if (apiIds.Count == 0)
         {
             return;
         }
 
         using SemaphoreSlim gate = new(4);
-        (string Id, ServerSummary? Rekord)[] refreshed = await Task.WhenAll(etherIds.Select(async id =>
+        (string Id, ServerSummary? Server)[] refreshed = await Task.WhenAll(apiIds.Select(async id =>
         {
             // Waiting on the semaphore caps concurrent status calls at four. If ct is cancelled
             // here, Task.WhenAll fails with that cancellation.
             await gate.WaitAsync(ct);
             try
             {
-                return (Id: id, Rekord: await _api.GetServerAsync(id, ct));
+                return (Id: id, Server: await _api.GetServerAsync(id, ct));
             }
             finally
             {
@@ -75,20 +75,20 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
                 gate.Release();
             }
         }));
-        // Task.WhenAll keeps input order, so migrations run one after another in etherIds order,
+        // Task.WhenAll keeps input order, so migrations run one after another in apiIds order,
         // after all queries finish.
-        foreach ((string id, ServerSummary? rekord) in refreshed)
+        foreach ((string id, ServerSummary? server) in refreshed)
         {
             // Status może zwrócić inne id niż zapisane: przenosimy zapisany wpis na id serwera.
-            if (rekord is not null && rekord.Id != id)
+            if (server is not null && server.Id != id)
             {
-                await MigrateSavedServerIdAsync(id, rekord.Id);
+                await MigrateSavedServerIdAsync(id, server.Id);
             }
 
             // A null result adds nothing and leaves the saved id unchanged.
-            if (rekord is not null)
+            if (server is not null)
             {
-                _catalogue.AddOrUpdate(rekord);
+                _catalogue.AddOrUpdate(server);
             }
         }
     }

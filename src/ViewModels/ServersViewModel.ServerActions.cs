@@ -212,9 +212,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             var oldServerId = row.Id;
             // Rows that resolve to a query target are refreshed directly, and all others go
             // through the API.
-            if (Launcher.GameAdapters.DayZ.DayZSteamServerBrowser.TryResolveQueryTarget(row.Server, out _, out _))
+            if (DayZSteamServerBrowser.TryResolveQueryTarget(row.Server, out _, out _))
             {
-                var refreshed = await Launcher.GameAdapters.DayZ.DayZSteamServerBrowser.RefreshAsync(row.Server, cts.Token);
+                var refreshed = await DayZSteamServerBrowser.RefreshAsync(row.Server, cts.Token);
                 // The server id can change after a refresh. The old catalogue entry is removed so
                 // the server is not listed twice, and saved ids are moved to the new id.
                 if (!string.Equals(oldServerId, refreshed.Id, StringComparison.Ordinal))
@@ -224,9 +224,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
                 row.ApplyServer(refreshed);
                 row.IsFavorite = _favoriteIds.Contains(refreshed.Id);
                 await _cache.SaveAsync(_catalogue, CancellationToken.None);
-                var sn = refreshed.Endpoint;
-                if (sn is not null)
-                    row.SetPing(await HostPingClient.PingAsync(sn.Host, 2500));
+                var refreshedEndpoint = refreshed.Endpoint;
+                if (refreshedEndpoint is not null)
+                    row.SetPing(await HostPingClient.PingAsync(refreshedEndpoint.Host, 2500));
                 else
                     row.SetPing(null);
                 await RefreshSelectionExperienceAsync();
@@ -264,9 +264,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             row.IsFavorite = _favoriteIds.Contains(res.Server.Id);
             await _cache.SaveAsync(_catalogue, CancellationToken.None);
 
-            var ep = res.Server.Endpoint;
-            if (ep is not null)
-                row.SetPing(await HostPingClient.PingAsync(ep.Host, 2500));
+            var endpoint = res.Server.Endpoint;
+            if (endpoint is not null)
+                row.SetPing(await HostPingClient.PingAsync(endpoint.Host, 2500));
             else
                 row.SetPing(null);
 
